@@ -77,6 +77,13 @@ namespace MEPFilterManager
             return p == null ? "" : p.AsString() ?? "";
         }
 
+        /// <summary>The name of the element's level, or "" when it has none.</summary>
+        public static string Level(Document doc, Element e)
+        {
+            Level level = doc.GetElement(e.LevelId) as Level;
+            return level == null ? "" : level.Name;
+        }
+
         /// <summary>The size as the model states it ("RE-150-1", "250mm", "NRS 150mm"), unchanged.</summary>
         public static string SizeText(Element e)
         {

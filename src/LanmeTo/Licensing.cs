@@ -213,17 +213,17 @@ namespace MEPFilterManager
         // Runs in the background. Offline / blocked host = nothing happens.
         public static void RefreshControl()
         {
-            if (Updater.ControlUrl.Length == 0) return;
+            if (BuildInfo.ControlUrl.Length == 0) return;
             new Thread(() =>
             {
                 try
                 {
-                    string url = Updater.ControlUrl + (Updater.ControlUrl.Contains("?") ? "&" : "?")
+                    string url = BuildInfo.ControlUrl + (BuildInfo.ControlUrl.Contains("?") ? "&" : "?")
                         + "t=" + DateTime.UtcNow.Ticks;  // bypass any CDN cache
                     string text;
                     using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) })
                     {
-                        http.DefaultRequestHeaders.UserAgent.ParseAdd("LanmeTo/" + Updater.Version);
+                        http.DefaultRequestHeaders.UserAgent.ParseAdd("LanmeTo/" + BuildInfo.Version);
                         text = http.GetStringAsync(url).GetAwaiter().GetResult();
                     }
                     if (ReadControl(text) == null) return;     // wrong key / not a control file
