@@ -148,8 +148,8 @@ public class ToolsSettings
             TagSpacingMm = 15,
             TagMinLengthM = 1,
             TagSkipTagged = true,
-            TagOrientationMode = "Run",     // TagEngine.OrientRun
-            TagScope = "View"               // TagEngine.ScopeView
+            TagOrientationMode = TagEngine.OrientRun,
+            TagScope = TagEngine.ScopeView
         };
     }
 
