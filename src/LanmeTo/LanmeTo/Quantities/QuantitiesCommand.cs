@@ -38,7 +38,18 @@ public class QtyGroup
 {
     public string Key;
     public string Label;
+    public string Unit;
+    public int Order;
     public BuiltInCategory[] Categories;
+
+    public QtyGroup(string key, string label, string unit, int order, params BuiltInCategory[] categories)
+    {
+        Key = key;
+        Label = label;
+        Unit = unit;
+        Order = order;
+        Categories = categories;
+    }
 }
 
 /// <summary>The outcome of one take-off.</summary>
