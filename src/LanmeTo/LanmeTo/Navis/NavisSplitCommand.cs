@@ -103,7 +103,7 @@ public class NavisSplitCommand : IExternalCommand
             try
             {
                 var options = Navis.Options();
-                options.ExportScope = NavisworksExportScope.View;
+                options.ExportScope = NavisworksExportScope.SelectedElements;
                 options.ViewId = view.Id;
                 options.SetSelectedElementIds(chosen[index].Ids);
                 doc.Export(folder, names[index], options);
