@@ -129,11 +129,11 @@ public class ToolsSettings
             SlopeTable = "65=2; 150=1; 200=0.5",
             // the drainage words of the Drainage filter template (Defaults.cs)
             SlopeSystems = "Waste, Soil, Rain, Storm",
-            SlopeScope = "",                // ToolScope.Model
+            SlopeScope = ToolScope.Model,
 
             // steel pipe in water service: the hanger spacing of ASME B31.1 / B31.9 (1 in 7 ft ... 12 in 23 ft)
             SupportPipeSpacing = "25=2.1; 50=3; 80=3.7; 100=4.3; 150=5.2; 200=5.8; 300=7",
-            SupportScope = "",              // ToolScope.Model
+            SupportScope = ToolScope.Model,
             SupportFamily = "",
             SupportPipes = true,
             SupportDucts = true,
