@@ -403,7 +403,9 @@ namespace Autodesk.Revit.DB
             Connectors.SetLinks(connector.OwnerElement, connector.Index, new List<Link> { new Link(OwnerElement.Id.Value, Index) });
         }
 
-        public MEPSystem MEPSystem => MEPSystem.Of(OwnerElement).FirstOrDefault();
+        // The owner's system of this connector's kind (an air handler's duct connector is not in its pipe system).
+        public MEPSystem MEPSystem => MEPSystem.Of(OwnerElement).FirstOrDefault(s => Domain == Domain.DomainHvac ? s is MechanicalSystem
+            : Domain == Domain.DomainPiping ? s is PipingSystem : !(s is MechanicalSystem || s is PipingSystem));
 
         MEPSystemClassification Classification
         {

@@ -154,8 +154,10 @@ namespace Autodesk.Revit.StandIn
 
         public static FamilySymbol Symbol(Document doc, BuiltInCategory category, string family, string name)
         {
-            Family fam = doc.Elements.OfType<Family>().FirstOrDefault(f => f.Name == family && f.Bic == category)
-                         ?? Add(doc, new Family(), category, family);
+            // a family has no category of its own (Revit's Family.Category is null): category filters pass its types and instances
+            Family fam = doc.Elements.OfType<Family>().FirstOrDefault(f => f.Name == family && f.Get<BuiltInCategory>("FamilyCategory") == category)
+                         ?? Add(doc, new Family(), BuiltInCategory.INVALID, family);
+            SetState(fam, "FamilyCategory", category);
             FamilySymbol s = Add(doc, new FamilySymbol(), category, name);
             SetState(s, "FamilyName", family);
             SetState(s, "Family", fam.Id);
