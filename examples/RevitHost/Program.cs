@@ -70,13 +70,14 @@ static class Program
         catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); }
     }
 
-    // A level, a plan and a 3D view, a cold-water pipe run and a supply-air duct on their systems.
+    // A level, a plan, a 3D view and its type, a cold-water pipe run and a supply-air duct on their systems.
     static Document SmallModel(out View plan)
     {
         Document doc = ModelBuilder.NewDocument("Example");
         Level l1 = ModelBuilder.Level(doc, "L1", 0);
         plan = ModelBuilder.Plan(doc, "L1", l1);
         ModelBuilder.ThreeD(doc, "{3D}");
+        ModelBuilder.ViewFamilyType(doc, ViewFamily.ThreeDimensional, "3D View");
         MEPSystemType cw = ModelBuilder.SystemType(doc, "Domestic Cold Water", MEPSystemClassification.DomesticColdWater, "DCW");
         MEPSystemType sa = ModelBuilder.SystemType(doc, "Supply Air", MEPSystemClassification.SupplyAir, "SA");
         double mm = 1 / 304.8;
