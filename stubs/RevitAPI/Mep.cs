@@ -216,7 +216,11 @@ namespace Autodesk.Revit.DB
     public partial class InsulationLiningBase : MEPCurve
     {
         public ElementId HostElementId => Get<ElementId>("HostId") ?? ElementId.InvalidElementId;
-        public double Thickness => Get<double>("Thickness");
+        public double Thickness
+        {
+            get => Get<double>("Thickness");
+            set => Set("Thickness", value);
+        }
 
         internal MEPCurve Host => Document?.GetElement(HostElementId) as MEPCurve;
 
