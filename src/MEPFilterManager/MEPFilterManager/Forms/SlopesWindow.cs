@@ -475,7 +475,7 @@ namespace MEPFilterManager
                 List<SlopeRow> rows = grid.SelectedItems.OfType<SlopeRow>().Where(delegate(SlopeRow r) { return r.Problem != "Fixed"; }).ToList();
                 if (rows.Count == 0) { Log("Select the rows to fix first (click a row; Ctrl or Shift for more, Ctrl+A for all)."); return; }
                 int free = rows.Count(delegate(SlopeRow r) { return r.LowEnd < 0; });
-                if (MessageBox.Show(this, "Raise the high end of " + (rows.Count - free) + " pipe(s) to their minimum slope?\n\nThe low end of each pipe stays. Fittings and pipes joined to the high end follow it." + (free > 0 ? "\n\n" + free + " selected pipe(s) have no known fall direction and will be skipped." : ""), "Apply minimum slope", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+                if (MessageBox.Show(this, "Raise the high end of " + (rows.Count - free) + " pipe(s) to their minimum slope?\n\nThe low end of each pipe stays. Fittings and pipes joined to the high end follow it." + (free > 0 ? "\n\n" + free + " selected pipe(s) have no known fall direction and will be skipped." : ""), "Apply minimum slope", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
                 Run(delegate
                 {
                     List<string> lines = SlopeEngine.Fix(Doc, rows, Progress, Cancelled);
