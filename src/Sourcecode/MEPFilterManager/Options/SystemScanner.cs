@@ -5,6 +5,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
+using Color = System.Windows.Media.Color;
 
 namespace MEPFilterManager
 {
