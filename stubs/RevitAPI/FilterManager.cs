@@ -189,8 +189,8 @@ namespace Autodesk.Revit.DB
         // A copy of the view's settings under a new name, without the elements drawn in it.
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
-            if (duplicateOption != ViewDuplicateOption.Duplicate || IsTemplate || this is ViewSheet)
-                throw new Exceptions.InvalidOperationException("The stand-in duplicates views only with ViewDuplicateOption.Duplicate.");
+            if (duplicateOption != ViewDuplicateOption.Duplicate)
+                throw new Exceptions.InvalidOperationException("The stand-in copies a view only without its detailing (ViewDuplicateOption.Duplicate).");
             View copy = Document.Add((View)Activator.CreateInstance(GetType(), true));
             copy.Bic = Bic;
             foreach (KeyValuePair<string, object> kv in State.Where(kv => kv.Key != "UniqueId" && kv.Key != "Name")) copy.Set(kv.Key, kv.Value);
@@ -246,14 +246,10 @@ namespace Autodesk.Revit.DB
 
     public partial class TextNoteType : ElementType { }
 
-    public partial class TextElement : Element
+    public partial class TextNote : Element
     {
         public string Text => Get<string>("Text") ?? "";
-        public XYZ Coord => Get<XYZ>("Point");
-    }
 
-    public partial class TextNote : TextElement
-    {
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
         {
             Drawable(document, viewId);
