@@ -27,7 +27,7 @@ namespace MEPFilterManager
         public static List<HealthCheck> Catalogue(Config cfg)
         {
             var ti = cfg.Tools;
-            int rules = ti.Insulation == null ? 0 : ti.Insulation.Count(r => r.Enabled);
+            int rules = (ti.Insulation ?? InsulationEngine.Defaults()).Count(r => r.Enabled);
             return new List<HealthCheck>
             {
                 new HealthCheck { Key = Connections, Name = "Connections", Severity = "Fix",
@@ -171,7 +171,7 @@ namespace MEPFilterManager
             if (!run(Insulation, "Pipes and ducts missing insulation", "Checking insulation ...", () =>
                 {
                     int covered;
-                    var list = MissingInsulation(doc, ti.Insulation, main, progress, cancelled, out covered);
+                    var list = MissingInsulation(doc, ti.Insulation ?? InsulationEngine.Defaults(), main, progress, cancelled, out covered);
                     if (list == null) return false;
                     rows.Add(Row(Insulation, "Pipes and ducts missing insulation", list.Count, 1,
                         covered == 0 ? "No pipe or duct is covered by an insulation rule."

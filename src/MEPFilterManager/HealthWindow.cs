@@ -17,7 +17,7 @@ namespace MEPFilterManager
         private HealthResult _result;
         private readonly List<HealthCheck> _checks;
 
-        public HealthWindow(UIDocument uidoc) : base(uidoc, XAML, "Model Health", 980, 680)
+        public HealthWindow(UIDocument uidoc) : base(uidoc, Layout, "Model Health", 980, 680)
         {
             _checks = HealthEngine.Catalogue(Cfg);
             var off = new HashSet<string>((Settings.HealthOff ?? "").Split(new[] { ',' },
@@ -30,7 +30,7 @@ namespace MEPFilterManager
             Find<DataGrid>("hChecks").ItemsSource = _checks;
             Find<TextBox>("hWarn").Text = (Settings.HealthWarnFix > 0 ? Settings.HealthWarnFix : 200)
                 .ToString(CultureInfo.InvariantCulture);
-            Find<TextBox>("hFile").Text = Mep.Num(Settings.HealthFileMb > 0 ? Settings.HealthFileMb : 400);
+            Find<TextBox>("hFile").Text = Mep.Num(Settings.HealthFileMb > 0 ? Settings.HealthFileMb : 400, 0);
 
             Find<Button>("hAll").Click += (a, e) => Tick(true);
             Find<Button>("hNone").Click += (a, e) => Tick(false);
@@ -91,7 +91,7 @@ namespace MEPFilterManager
             Save();
             var o = Options();
             Find<TextBox>("hWarn").Text = o.WarnFix.ToString(CultureInfo.InvariantCulture);
-            Find<TextBox>("hFile").Text = Mep.Num(o.FileMb);
+            Find<TextBox>("hFile").Text = Mep.Num(o.FileMb, 0);
             if (_checks.All(c => !c.On))
             {
                 Log("No check is ticked - tick checks in Checks first.");
@@ -134,7 +134,7 @@ namespace MEPFilterManager
             Settings.HealthFileMb = o.FileMb;
         }
 
-        private const string XAML = @"
+        private const string Layout = @"
 <Grid xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' Background='#E3E6E8' TextElement.Foreground='#20272D'>
   <Grid.Resources>
     <SolidColorBrush x:Key='Accent' Color='#0B5C6B'/>

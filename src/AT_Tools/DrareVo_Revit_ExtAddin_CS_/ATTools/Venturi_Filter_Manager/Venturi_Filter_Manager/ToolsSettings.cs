@@ -98,8 +98,8 @@ public class ToolsSettings
             ClashLastModel = "",
 
             HealthOff = "",
-            HealthWarnFix = 200,            // HealthOptions.DefaultWarnFix
-            HealthFileMb = 400,             // HealthOptions.DefaultFileMb
+            HealthWarnFix = HealthOptions.DefaultWarnFix,
+            HealthFileMb = HealthOptions.DefaultFileMb,
 
             Insulation = null,
             InsulationScope = "Model",
