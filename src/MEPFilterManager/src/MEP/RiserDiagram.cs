@@ -38,7 +38,7 @@ namespace MEPFilterManager
 
         public static string Elevation(double metres)
         {
-            double value = Math.Round(metres, 2);
+            double value = Math.Round(metres, 2) + 0.0;     // + 0.0 turns the -0.0 of rounding into 0.0
             return (value >= 0 ? "+" : "") + value.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
