@@ -79,6 +79,7 @@ namespace Autodesk.Revit.UI
             if (view == null || view.IsTemplate) throw new Exceptions.ArgumentException("The view cannot be activated.");
             if (!_open.Contains(view.Id)) _open.Add(view.Id);
             _active = view;
+            Document.ActiveViewId = view.Id;
             UIControlledApplication.Current?.Activated(Document, view);
         }
 

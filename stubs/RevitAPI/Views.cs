@@ -64,8 +64,8 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        // Sheets are named apart from the other views.
-        bool SameNaming(View other) => (other is ViewSheet) == (this is ViewSheet);
+        // Sheets are named apart from the other views, and two sheets may share a name (not a number).
+        bool SameNaming(View other) => !(other is ViewSheet) && !(this is ViewSheet);
 
         public ViewType ViewType => Get<ViewType>("ViewType");
         public bool IsTemplate => Get<bool>("IsTemplate");
@@ -77,6 +77,7 @@ namespace Autodesk.Revit.DB
             {
                 if (value != ElementId.InvalidElementId && !(Document.GetElement(value) is View t && t.IsTemplate))
                     throw new Exceptions.ArgumentException("The element is not a view template.");
+                if (Template != null) KeepLook(Template);
                 Set("TemplateId", value == ElementId.InvalidElementId ? null : value);
             }
         }
@@ -106,7 +107,8 @@ namespace Autodesk.Revit.DB
             if (Source(p) != this) throw new Exceptions.InvalidOperationException("The view template of this view controls " + ParamDef.Of(p)?.Name + ".");
         }
 
-        internal override bool ControlsReadOnly(ParamDef def) => def.BuiltIn != BuiltInParameter.INVALID && TemplateParameters.Contains(def.BuiltIn) && Source(def.BuiltIn) != this;
+        internal override bool ControlsReadOnly(ParamDef def) =>
+            Template is View t && t.GetTemplateParameterIds().Contains(def.Id) && !t.NonControlled.Contains(def.Id.Value);
 
         internal override IEnumerable<BuiltInParameter> BuiltIns() => new[]
         {
