@@ -46,7 +46,6 @@ namespace Autodesk.Revit.DB
         long _nextId = 316000;
         internal readonly List<Snapshot> Open = new List<Snapshot>();
         internal int Loading;
-        internal readonly List<FailureMessageAccessor> Failures = new List<FailureMessageAccessor>();
 
         public Document(ApplicationServices.Application application) { Application = application; }
 
@@ -146,7 +145,6 @@ namespace Autodesk.Revit.DB
             public Dictionary<Element, Dictionary<string, object>> States;
             public Dictionary<string, object> DocState;
             public long NextId;
-            public int Failures;
         }
 
         internal Snapshot Take()
@@ -156,8 +154,7 @@ namespace Autodesk.Revit.DB
                 Elements = new Dictionary<long, Element>(_elements),
                 States = _elements.Values.ToDictionary(e => e, e => new Dictionary<string, object>(e.State)),
                 DocState = new Dictionary<string, object>(State),
-                NextId = _nextId,
-                Failures = Failures.Count
+                NextId = _nextId
             };
         }
 
@@ -168,13 +165,6 @@ namespace Autodesk.Revit.DB
                 kv.Key.State = new Dictionary<string, object>(kv.Value);
             State = new Dictionary<string, object>(s.DocState);
             _nextId = s.NextId;
-            if (Failures.Count > s.Failures) Failures.RemoveRange(s.Failures, Failures.Count - s.Failures);
-        }
-
-        // A warning or error the model raises inside a transaction, handled when it commits.
-        internal void Post(FailureSeverity severity, string text, IEnumerable<ElementId> ids)
-        {
-            Failures.Add(new FailureMessageAccessor(severity, text, ids));
         }
 
         // ---- parameters bound to categories (project and shared parameters) -

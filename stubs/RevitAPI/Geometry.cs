@@ -69,9 +69,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsZeroLength() => GetLength() <= 1.0e-9;
 
-        // The angle between the two vectors, 0 to pi.
-        public double AngleTo(XYZ source) => Math.Atan2(CrossProduct(source).GetLength(), DotProduct(source));
-
         public override string ToString()
         {
             return string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", x, y, z);
@@ -215,8 +212,6 @@ namespace Autodesk.Revit.DB
         {
             return new Transform(outer.OfPoint(inner.Origin), outer.OfVector(inner.BasisX), outer.OfVector(inner.BasisY), outer.OfVector(inner.BasisZ));
         }
-
-        internal double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
     }
 
     public partial class Options

@@ -44,8 +44,6 @@ namespace Autodesk.Revit.DB
 
         public Transform Transform => transform.Copy();
 
-        public GeometryElement GetSymbolGeometry() => symbolGeometry;
-
         public GeometryElement GetInstanceGeometry() => symbolGeometry.TransformedBy(transform);
 
         internal GeometryInstance TransformedBy(Transform outer) => new GeometryInstance(symbolGeometry, Transform.Compose(outer, transform));

@@ -290,14 +290,5 @@ namespace Autodesk.Revit.StandIn
             });
             return f;
         }
-
-        // Any other solid element of a category (framing, a roof, a generic model): a family instance with this box.
-        public static FamilyInstance Solid(Document doc, BuiltInCategory category, XYZ min, XYZ max, string name = null)
-        {
-            FamilySymbol symbol = Symbol(doc, category, name ?? category.ToString().Substring(4), name ?? "Default");
-            FamilyInstance fi = Instance(doc, symbol, new XYZ((min.X + max.X) / 2, (min.Y + max.Y) / 2, min.Z));
-            SetState(fi, "Shape", new List<GeometryObject> { Box(min, max) });
-            return fi;
-        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Revit's transactions and failure handling (stubs/RevitAPI: Revit is a host program that can't
-// be had here). Start takes a snapshot of the document; RollBack, a failed commit or Dispose before the end
-// puts it back. Warnings a commit keeps stay on the document (Document.GetWarnings).
+// be had here). Start takes a snapshot of the document; RollBack, or Dispose before the end, puts it back.
+// The stand-in's changes raise no failures, so a commit always commits; warnings of a model are on the document
+// (Document.GetWarnings).
 namespace Autodesk.Revit.DB
 {
     public partial class Transaction : IDisposable
@@ -26,27 +27,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (_status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
-            List<FailureMessageAccessor> posted = _doc.Failures.Skip(_before.Failures).ToList();
-            bool rollBack = false;
-            if (posted.Count > 0)
-            {
-                FailuresAccessor accessor = new FailuresAccessor(posted);
-                FailureProcessingResult result = _options.Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
-                rollBack = result == FailureProcessingResult.ProceedWithRollBack
-                           || accessor.Remaining.Any(f => f.GetSeverity() != FailureSeverity.Warning);
-                if (!rollBack)
-                {
-                    List<FailureMessage> kept = new List<FailureMessage>(_doc.Get<List<FailureMessage>>("Warnings") ?? new List<FailureMessage>());
-                    kept.AddRange(accessor.Remaining.Select(f => new FailureMessage(f.GetDescriptionText(), f.GetFailingElementIds())));
-                    _doc.State["Warnings"] = kept;
-                }
-            }
-            _doc.Failures.RemoveRange(_before.Failures, _doc.Failures.Count - _before.Failures);
-            if (rollBack)
-            {
-                End(true);
-                return _status = TransactionStatus.RolledBack;
-            }
             End(false);
             return _status = TransactionStatus.Committed;
         }
@@ -156,9 +136,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FailureHandlingOptions
     {
-        internal IFailuresPreprocessor Preprocessor;
-
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => this;
         public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
         public FailureHandlingOptions SetForcedModalHandling(bool forcedModalHandling) => this;
     }
@@ -170,8 +148,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FailuresAccessor
     {
-        internal readonly List<FailureMessageAccessor> Remaining;
-        internal FailuresAccessor(List<FailureMessageAccessor> messages) { Remaining = new List<FailureMessageAccessor>(messages); }
+        readonly List<FailureMessageAccessor> Remaining = new List<FailureMessageAccessor>();
 
         public IList<FailureMessageAccessor> GetFailureMessages() => Remaining.ToList();
 
@@ -186,16 +163,11 @@ namespace Autodesk.Revit.DB
     {
         readonly FailureSeverity _severity;
         readonly string _text;
-        readonly List<ElementId> _ids;
 
-        internal FailureMessageAccessor(FailureSeverity severity, string text, IEnumerable<ElementId> ids)
-        {
-            _severity = severity; _text = text; _ids = ids?.ToList() ?? new List<ElementId>();
-        }
+        internal FailureMessageAccessor(FailureSeverity severity, string text) { _severity = severity; _text = text; }
 
         public FailureSeverity GetSeverity() => _severity;
         public string GetDescriptionText() => _text;
-        public ICollection<ElementId> GetFailingElementIds() => _ids.ToList();
     }
 
     // A warning kept in the model.

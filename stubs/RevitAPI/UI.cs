@@ -83,12 +83,8 @@ namespace Autodesk.Revit.UI
             UIControlledApplication.Current?.Activated(Document, view);
         }
 
-        internal void CloseView(ElementId id) => _open.Remove(id);
-
-        // The elements last shown and zoomed to.
-        public ICollection<ElementId> Shown { get; private set; } = new List<ElementId>();
-
-        public void ShowElements(ICollection<ElementId> elementIds) => Shown = elementIds.ToList();
+        // Zooming to elements is the screen's part: nothing in the model changes.
+        public void ShowElements(ICollection<ElementId> elementIds) { }
     }
 
     public partial class UIView
@@ -126,9 +122,6 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out List<RibbonPanel> p) ? p.ToList() : new List<RibbonPanel>();
 
         internal void Activated(Document doc, View view) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(doc, view));
-
-        // Revit raises Idling when it waits for the user; the host that stands in for it calls this.
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
     }
 
     public partial class RibbonPanel
