@@ -337,7 +337,7 @@ namespace MEPFilterManager
             {
                 if (prog.Tick("Checking insulation")) return null;
                 bool isPipe = c is Pipe;
-                string type = Mep.SystemType(c);
+                string type = InsulationEngine.SystemTypeName(c, isPipe);
                 double size = Mep.SizeMm(c);
                 if (!active.Any(r => r.Matches(isPipe, type, size))) continue;
                 covered++;

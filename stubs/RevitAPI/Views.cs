@@ -272,6 +272,7 @@ namespace Autodesk.Revit.DB
             if (this is ViewSheet || this is ViewDrafting || ViewType == ViewType.Legend) return false;
             if (Category.Kind(e.Bic) == CategoryType.Internal) return false;
             if (CategoryHidden(e.Bic) || HiddenElements.Contains(e.Id)) return false;
+            if (e.DesignOption is DesignOption option && !option.IsPrimary) return false;
             View filters = FilterSource;
             foreach (ElementId f in filters.FilterList)
                 if (filters.FilterVisible.TryGetValue(f, out bool visible) && !visible

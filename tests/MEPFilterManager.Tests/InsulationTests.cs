@@ -178,5 +178,20 @@ namespace MEPFilterManager.Tests
             using StreamReader book = new StreamReader(zip.GetEntry("xl/workbook.xml").Open());
             Assert.Contains("<sheet name=\"Insulation\"", book.ReadToEnd());
         }
+
+        [Fact]
+        public void RulesMatchTheSystemTypeNameAndTheFlexPipeDiameter()
+        {
+            Document doc = ModelBuilder.NewDocument();
+            MEPSystemType heating = ModelBuilder.SystemType(doc, "Heating Flow", MEPSystemClassification.SupplyHydronic);
+            Pipe pipe = Run(doc, 0, heating);
+            FlexPipe flex = ModelBuilder.FlexPipe(doc, new XYZ(0, 5, 0), new XYZ(10, 5, 0), Mep.Ft(40), heating);
+            Duct duct = ModelBuilder.Duct(doc, new XYZ(0, 9, 0), new XYZ(10, 9, 0), Mep.Ft(400), Mep.Ft(300),
+                ModelBuilder.SystemType(doc, "AHU 1", MEPSystemClassification.SupplyAir));
+            var rules = new List<InsulationRule> { Rule("Heating", "", max: 32), Rule("Heating", ""), Rule("AHU", "", kind: "Duct") };
+
+            InsulationEngine.Check(doc, rules, false, null, null, out List<InsulationRow> rows);
+            Assert.Equal(new[] { (pipe.Id, 2), (flex.Id, 2), (duct.Id, 3) }, rows.Select(r => (r.Host, r.Rule)));
+        }
     }
 }

@@ -193,5 +193,17 @@ namespace MEPFilterManager.Tests
             ModelBuilder.SetState(free, "Locked", true);
             Assert.True(TagEngine.Supports(free, out _));
         }
+
+        [Fact]
+        public void TypedZeroMinimumLengthIsKeptAndTagsAShortRun()
+        {
+            Document doc = Model(out ViewPlan plan, out _);
+            Run(doc, 0, 0, 0, Mep.Ft(500), 0, 0);
+            ToolsSettings s = Pipes();
+            s.TagMinLengthM = 0;
+            s.Complete();
+            TagEngine.Tag(doc, [plan], null, s, false, out List<TagRow> rows);
+            Assert.Equal((1, 0), (rows[0].Placed, rows[0].TooShort));
+        }
     }
 }

@@ -147,5 +147,15 @@ namespace MEPFilterManager.Tests
             Assert.NotNull(doc.GetElement(plan.Id));
             Assert.Equal("TEMP Section 1", TempSections.NextName(doc));
         }
+
+        [Fact]
+        public void SectionThroughAPipeTakesItsDiameter()
+        {
+            ViewPlan plan = Plan();
+            ModelBuilder.Pipe(plan.Document, new XYZ(0, 20, 9), new XYZ(30, 20, 9), 100 * Mm);
+            SectionAligner.Result cut = Collect(plan, true).Through(10, 20 + 40 * Mm, 0, 1500 * Mm, Metre, false, -1);
+            Assert.Equal("Section through the pipe", cut.Label);
+            Assert.Equal(3100 * Mm, cut.V1 - cut.V2, 9);
+        }
     }
 }

@@ -37,6 +37,7 @@ namespace MEPFilterManager
         private static readonly BuiltInParameter[] SizeParameters =
         {
             BuiltInParameter.RBS_CURVE_DIAMETER_PARAM,
+            BuiltInParameter.RBS_PIPE_DIAMETER_PARAM,
             BuiltInParameter.RBS_CURVE_WIDTH_PARAM,
             BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM,
             BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM,

@@ -37,7 +37,8 @@ namespace MEPFilterManager
             var system2 = (e.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM)?.AsString()) ?? "";
             if (system2.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0) return false;
             if (system2.IndexOf("Sanitary", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            return words.Any(w => type.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
+            var typeName = e.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsValueString() ?? "";
+            return words.Any(w => typeName.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         public static List<SlopeRow> Check(Document doc, ToolsSettings s, out int checkedCount,

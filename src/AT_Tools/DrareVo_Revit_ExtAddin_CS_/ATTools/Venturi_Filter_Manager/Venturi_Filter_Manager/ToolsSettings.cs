@@ -106,6 +106,7 @@ public class ToolsSettings
 
             QtyOff = "",
             QtyMerge = "",
+            QtyDuctArea = true,
 
             RiserSystems = "",
             RiserPicked = null,
@@ -154,8 +155,8 @@ public class ToolsSettings
     }
 
     // DataContractJsonSerializer runs no constructor, so a value missing from the file reads
-    // as null or 0: fill those from Default(). A number whose default is 0 keeps 0 (it is a
-    // choice there) and only loses a negative value. Booleans cannot be told from false and
+    // as null or 0: fill those from Default(). A number whose default is 0, or whose window
+    // takes a typed 0, keeps 0 (it is a choice there) and only loses a negative value. Booleans cannot be told from false and
     // stay as read; a null RiserPicked ("never saved") and a null Insulation (the tool's
     // default rules) stay null; empty strings and lists are choices and stay.
     public void Complete()
@@ -185,7 +186,7 @@ public class ToolsSettings
         SleeveMinSizeMm = NotNegative(SleeveMinSizeMm, d.SleeveMinSizeMm);
         SleeveRoundUpMm = NotNegative(SleeveRoundUpMm, d.SleeveRoundUpMm);
         SleeveSquareAboveMm = NotNegative(SleeveSquareAboveMm, d.SleeveSquareAboveMm);
-        SleeveClearanceMm = Positive(SleeveClearanceMm, d.SleeveClearanceMm);
+        SleeveClearanceMm = NotNegative(SleeveClearanceMm, d.SleeveClearanceMm);
         SleeveDuctClearanceMm = NotNegative(SleeveDuctClearanceMm, d.SleeveDuctClearanceMm);
         SleeveTrayClearanceMm = NotNegative(SleeveTrayClearanceMm, d.SleeveTrayClearanceMm);
         SleevePrefix ??= d.SleevePrefix;
@@ -200,13 +201,13 @@ public class ToolsSettings
         SupportDuctSpacingM = Positive(SupportDuctSpacingM, d.SupportDuctSpacingM);
         SupportTraySpacingM = Positive(SupportTraySpacingM, d.SupportTraySpacingM);
         SupportMaxRodM = Positive(SupportMaxRodM, d.SupportMaxRodM);
-        SupportEndOffsetM = Positive(SupportEndOffsetM, d.SupportEndOffsetM);
+        SupportEndOffsetM = NotNegative(SupportEndOffsetM, d.SupportEndOffsetM);
         SupportMinSizeMm = NotNegative(SupportMinSizeMm, d.SupportMinSizeMm);
 
         TagKinds ??= d.TagKinds;
         TagTypes ??= d.TagTypes;
-        TagSpacingMm = Positive(TagSpacingMm, d.TagSpacingMm);
-        TagMinLengthM = Positive(TagMinLengthM, d.TagMinLengthM);
+        TagSpacingMm = NotNegative(TagSpacingMm, d.TagSpacingMm);
+        TagMinLengthM = NotNegative(TagMinLengthM, d.TagMinLengthM);
         TagOrientationMode ??= d.TagOrientationMode;
         TagScope ??= d.TagScope;
     }
