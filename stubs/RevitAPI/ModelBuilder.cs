@@ -22,6 +22,23 @@ namespace Autodesk.Revit.StandIn
             return app;
         }
 
+        // What the user does in Revit and Revit tells the add-in of: a save, a save as, a sync with central, an idle
+        // moment, and closing a view's tab, which makes the last tab still open the active one.
+        public static void Save(Document doc) => UIControlledApplication.Current?.ControlledApplication.Saving(doc);
+
+        public static void SaveAs(Document doc) => UIControlledApplication.Current?.ControlledApplication.SavingAs(doc);
+
+        public static void Sync(Document doc) => UIControlledApplication.Current?.ControlledApplication.Synchronizing(doc);
+
+        public static void Idle() => UIControlledApplication.Current?.Idle();
+
+        public static void CloseTab(UIDocument ui, View view)
+        {
+            ui.Document.OpenViews.Remove(view.Id);
+            View next = ui.Document.OpenViews.Select(ui.Document.GetElement).OfType<View>().LastOrDefault();
+            if (next != null) ui.RequestViewChange(next);
+        }
+
         // Runs changes outside a transaction, as loading a file does.
         public static T Load<T>(Document doc, Func<T> make)
         {

@@ -57,7 +57,7 @@ namespace Autodesk.Revit.UI
 
     public partial class UIDocument
     {
-        readonly List<ElementId> _open = new List<ElementId>();
+        List<ElementId> _open => Document.OpenViews;
         View _active;
 
         public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(document); }
@@ -104,6 +104,8 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<IdlingEventArgs> Idling;
 
+        public ApplicationServices.ControlledApplication ControlledApplication { get; } = new ApplicationServices.ControlledApplication();
+
         public void CreateRibbonTab(string tabName)
         {
             if (_tabs.ContainsKey(tabName)) throw new Exceptions.ArgumentException("The tab '" + tabName + "' already exists.");
@@ -122,6 +124,8 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out List<RibbonPanel> p) ? p.ToList() : new List<RibbonPanel>();
 
         internal void Activated(Document doc, View view) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(doc, view));
+
+        internal void Idle() => Idling?.Invoke(UIApplication.Current, new IdlingEventArgs());
     }
 
     public partial class RibbonPanel

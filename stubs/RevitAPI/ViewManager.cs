@@ -251,6 +251,9 @@ namespace Autodesk.Revit.DB
     {
         internal ElementId ActiveViewId;
 
+        // The views open in tabs, whichever UIDocument looks at them.
+        internal readonly List<ElementId> OpenViews = new List<ElementId>();
+
         public View ActiveView => GetElement(ActiveViewId) as View;
 
         View Exported(ImageExportOptions options)

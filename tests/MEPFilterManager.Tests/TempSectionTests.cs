@@ -157,5 +157,48 @@ namespace MEPFilterManager.Tests
             Assert.Equal("Section through the pipe", cut.Label);
             Assert.Equal(3100 * Mm, cut.V1 - cut.V2, 9);
         }
+
+        // The events App.OnStartup hooks (OnStartup itself stops here, where WPF doesn't run), and the plan open in Revit.
+        static UIDocument Started(ViewPlan plan)
+        {
+            App.TempSectionEvents(new UIControlledApplication());
+            return ModelBuilder.Open(plan.Document, plan).ActiveUIDocument;
+        }
+
+        static View Temp(UIDocument ui, string name = null)
+        {
+            View temp = ModelBuilder.View(ui.Document, new ViewSection(), ViewType.Section, name ?? TempSections.NextName(ui.Document));
+            ui.RequestViewChange(temp);
+            ModelBuilder.CloseTab(ui, temp);
+            return temp;
+        }
+
+        [Fact]
+        public void SaveSaveAsAndSyncRemoveClosedTempSectionsAndKeepRenamedOnes()
+        {
+            UIDocument ui = Started(Plan());
+            View renamed = Temp(ui, "TEMP Section 1 kept");
+            foreach (System.Action<Document> raise in new System.Action<Document>[] { ModelBuilder.Save, ModelBuilder.SaveAs, ModelBuilder.Sync })
+            {
+                View temp = Temp(ui);
+                raise(ui.Document);
+                Assert.Null(ui.Document.GetElement(temp.Id));
+            }
+            Assert.NotNull(ui.Document.GetElement(renamed.Id));
+        }
+
+        [Fact]
+        public void ClosedTempSectionTabIsRemovedAtTheNextIdleMoment()
+        {
+            UIDocument ui = Started(Plan());
+            View open = ModelBuilder.View(ui.Document, new ViewSection(), ViewType.Section, TempSections.NextName(ui.Document));
+            ui.RequestViewChange(open);
+            View closed = Temp(ui);
+            Assert.NotNull(ui.Document.GetElement(closed.Id));
+
+            ModelBuilder.Idle();
+            Assert.Null(ui.Document.GetElement(closed.Id));
+            Assert.NotNull(ui.Document.GetElement(open.Id));
+        }
     }
 }
