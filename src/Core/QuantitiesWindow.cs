@@ -654,13 +654,7 @@ namespace MEPFilterManager
             {
                 return false;
             }
-            string[] words = Find<TextBox>("qFilter").Text.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0)
-            {
-                return true;
-            }
-            string text = row.System + "\n" + row.Category + "\n" + row.Item + "\n" + row.Size + "\n" + row.Level + "\n" + row.Unit;
-            return words.All(delegate(string w) { return text.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0; });
+            return QuantitiesEngine.Matches(row, Find<TextBox>("qFilter").Text);
         }
 
         private List<QtyRow> Shown()

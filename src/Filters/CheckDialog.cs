@@ -63,11 +63,6 @@ namespace MEPFilterManager
             };
             var hint = Find<TextBlock>("tbHint");
             hint.Visibility = Visibility.Visible;
-            if (!(request.Unassigned || request.OpenEnds || request.FlatDrainage || request.Velocity || request.NoInsulation))
-            {
-                hint.Text = "Tick at least one check.";
-                return;
-            }
             if (request.Velocity && (!Limit("tbPipe", out request.PipeLimit) || !Limit("tbDuct", out request.DuctLimit)))
             {
                 hint.Text = "The velocity limits must be numbers above 0, in metres per second.";

@@ -21,7 +21,6 @@ namespace MEPFilterManager
         public bool Allows(string tool)
         {
             if (string.IsNullOrWhiteSpace(Features)) return true;
-            if (string.IsNullOrWhiteSpace(tool)) return false;
             return Features.Split(',')
                 .Select(f => f.Trim())
                 .Any(f => string.Equals(f, tool.Trim(), StringComparison.OrdinalIgnoreCase));

@@ -46,12 +46,6 @@ namespace MEPFilterManager
             Find<Button>("btnInstall").Click += (o, e) =>
             {
                 string text = license.Text.Trim();
-                if (text.Length == 0)
-                {
-                    Hint("Paste the license text into the box first.", Bad);
-                    license.Focus();
-                    return;
-                }
                 bool done;
                 string message;
                 try { done = Licensing.Install(text, out message); }

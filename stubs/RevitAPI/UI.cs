@@ -165,11 +165,9 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
-        public string AssemblyName { get; }
         public string ClassName { get; }
     }
 
@@ -183,9 +181,8 @@ namespace Autodesk.Revit.UI
 
     public partial class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data) { ClassName = data.ClassName; AssemblyName = data.AssemblyName; }
+        internal PushButton(PushButtonData data) : base(data) { ClassName = data.ClassName; }
         public string ClassName { get; }
-        public string AssemblyName { get; }
     }
 
     public partial class TaskDialog

@@ -139,5 +139,28 @@ namespace MEPFilterManager.Tests
             }
             finally { File.Delete(model); File.Delete(path); }
         }
+
+        [Fact]
+        public void SetupSavedInTheSettingsAndReadBackChangesTheNextRun()
+        {
+            string model = Path.GetTempFileName(), file = model + ".json";
+            try
+            {
+                Document doc = Warned(model, out _, out _);
+                var cfg = new Config { Tools = ToolsSettings.Default() };
+                cfg.Tools.HealthOff = string.Join(",", Only(HealthEngine.Warnings, HealthEngine.FileSize).Off);
+                cfg.Tools.HealthWarnFix = 2;
+                cfg.Tools.HealthFileMb = 1;
+                ConfigStore.Write(cfg, file);
+                Config back = ConfigStore.Read(file);
+
+                // what the window ticks and fills in from the settings
+                var o = new HealthOptions { WarnFix = back.Tools.HealthWarnFix, FileMb = back.Tools.HealthFileMb };
+                o.Off.UnionWith(back.Tools.HealthOff.Split(','));
+                HealthResult r = HealthEngine.Run(doc, back, o);
+                Assert.Equal((2, "Fix", "Check"), (r.ChecksRun, r.Rows[0].Status, r.Rows[1].Status));
+            }
+            finally { File.Delete(model); File.Delete(file); }
+        }
     }
 }

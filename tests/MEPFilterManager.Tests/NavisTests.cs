@@ -168,5 +168,47 @@ namespace MEPFilterManager.Tests
                         MEPSystemClassification.OtherPipe }
                     .Select(c => Call<string>("Discipline", c.ToString())));
         }
+
+        static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "attools-nwc-" + Path.GetRandomFileName())).FullName;
+
+        static string[] Ids(params Element[] elements) => elements.Select(e => e.Id.Value.ToString()).ToArray();
+
+        [Fact]
+        public void ExportNwcWritesWhatTheViewShowsAndLeavesAHiddenCategoryOut()
+        {
+            Document doc = Project(out UIApplication revit);
+            Pipe pipe = ModelBuilder.Pipe(doc, XYZ.Zero, new XYZ(10, 0, 0), 0.1);
+            NavisView(doc, revit, out _);
+            View3D view = Views(doc).Single();
+            ModelBuilder.SetState(view, "HiddenCategories", new HashSet<long> { (long)BuiltInCategory.OST_DuctCurves });
+
+            string folder = Folder();
+            Navis.Export(doc, view, folder, "Tower.nwc", false);
+            Assert.Equal(Ids(pipe), File.ReadAllLines(Path.Combine(folder, "Tower.nwc")));
+        }
+
+        [Fact]
+        public void NwcPerSystemWritesOneFilePerSystemTypeAndTheViewScopeLeavesAHiddenPipeOut()
+        {
+            Document doc = Project(out UIApplication revit);
+            NavisView(doc, revit, out _);
+            View3D view = Views(doc).Single();
+            MEPSystemType cold = ModelBuilder.SystemType(doc, "Cold", MEPSystemClassification.DomesticColdWater);
+            MEPSystemType hot = ModelBuilder.SystemType(doc, "Hot", MEPSystemClassification.DomesticHotWater);
+            Pipe c1 = ModelBuilder.Pipe(doc, XYZ.Zero, new XYZ(10, 0, 0), 0.1, cold), c2 = ModelBuilder.Pipe(doc, new XYZ(0, 2, 0), new XYZ(10, 2, 0), 0.1, cold);
+            Pipe h = ModelBuilder.Pipe(doc, new XYZ(0, 4, 0), new XYZ(10, 4, 0), 0.1, hot);
+            ModelBuilder.System(doc, "C 1", cold, c1, c2);
+            ModelBuilder.System(doc, "H 1", hot, h);
+            ModelBuilder.SetState(view, "HiddenElements", new HashSet<ElementId> { c2.Id });
+
+            // the rows of "By system type", only what the view shows
+            List<NavisGroup> rows = Call<List<NavisGroup>>("Groups", NavisSplitCommand.Group(doc, view, out _)[4]);
+            List<string> names = NavisSplitCommand.FileNames("Tower", rows);
+            string folder = Folder();
+            Assert.All(rows.Select((r, i) => NavisSplitCommand.Export(doc, view, folder, names[i], r)), r => Assert.Null(r.Error));
+            Assert.Equal(new[] { "Tower - Cold.nwc", "Tower - Hot.nwc" }, names);
+            Assert.Equal(Ids(c1), File.ReadAllLines(Path.Combine(folder, names[0])));
+            Assert.Equal(Ids(h), File.ReadAllLines(Path.Combine(folder, names[1])));
+        }
     }
 }

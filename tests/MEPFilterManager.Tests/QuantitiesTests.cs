@@ -185,5 +185,23 @@ namespace MEPFilterManager.Tests
             Assert.Equal(new[] { ("Ducts", "m", 3.05), ("Duct sheet metal", "m²", 2.79), ("Duct Insulations", "m²", 3.4) },
                 r.Rows.Select(x => (x.Category, x.Unit, x.Quantity)));
         }
+
+        [Fact]
+        public void FilterWordsKeepTheirLinesAndTheTotalsAddThemUp()
+        {
+            Document doc = Model(out Level level, out Pipe[] pipes);
+            MEPSystemType cold = (MEPSystemType)doc.GetElement(pipes[0].get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId());
+            Pipe big = ModelBuilder.Pipe(doc, new XYZ(0, 9, 0), new XYZ(10, 9, 0), 100 * Mm, cold, level);
+            ModelBuilder.SetState(big, "TypeId", pipes[0].GetTypeId());
+            ModelBuilder.SetValue(big, BuiltInParameter.RBS_PIPE_NOMINAL_DIAMETER, big.Diameter);
+            List<QtyRow> rows = QuantitiesEngine.Take(doc, new QtyOptions()).Rows;
+
+            List<QtyRow> shown = rows.Where(r => QuantitiesEngine.Matches(r, " copper\t")).ToList();
+            Assert.Equal(new[] { "100 mm", "50 mm" }, shown.Select(r => r.Size));
+            QtyRow total = Assert.Single(QuantitiesEngine.Totals(shown));
+            Assert.Equal(("Pipes", 7.62, 3), (total.Category, total.Quantity, total.Count));
+            Assert.Equal("7.62 m", QuantitiesEngine.UnitTotals(shown));
+            Assert.Equal("100 mm", Assert.Single(rows, r => QuantitiesEngine.Matches(r, "COPPER 100")).Size);
+        }
     }
 }

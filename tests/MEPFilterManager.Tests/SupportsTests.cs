@@ -217,5 +217,25 @@ namespace MEPFilterManager.Tests
             s.Complete();
             Assert.Equal(new[] { 0.0, 2000, 4000, 6000 }, Find(doc, s).Rows.Select(r => Math.Round(r.At.X * 304.8)));
         }
+
+        [Fact]
+        public void ElbowSizeChangeAndOffsetEachEndARun()
+        {
+            Document doc = Slab(out Level l1);
+            // an elbow turning the run along y
+            Pipe a = Pipe(doc, 0, 2000, l1);
+            Pipe turn = ModelBuilder.Pipe(doc, At(2000, 2500), new XYZ(Mm(2000), Mm(500), Mm(2500)), Mm(50), null, l1);
+            FamilyInstance elbow = ModelBuilder.Instance(doc, ModelBuilder.Symbol(doc, BuiltInCategory.OST_PipeFitting, "Elbow", "Standard"), At(2000, 2500), l1);
+            ModelBuilder.Connect(End(a, 1), ModelBuilder.AddConnector(elbow, XYZ.Zero, XYZ.BasisX.Negate(), Domain.DomainPiping, Mm(25)));
+            ModelBuilder.Connect(ModelBuilder.AddConnector(elbow, XYZ.Zero, XYZ.BasisY, Domain.DomainPiping, Mm(25)), End(turn, 0));
+            // a size change, then an offset 200 mm up, joined end to end
+            Pipe b = Pipe(doc, 2500, 4000, l1);
+            Pipe wider = ModelBuilder.Pipe(doc, At(4000, 2500), At(5000, 2500), Mm(80), null, l1);
+            Pipe up = ModelBuilder.Pipe(doc, At(5000, 2700), At(6000, 2700), Mm(80), null, l1);
+            ModelBuilder.Connect(End(b, 1), End(wider, 0));
+            ModelBuilder.Connect(End(wider, 1), End(up, 0));
+
+            Assert.Equal(5, Find(doc).Runs);
+        }
     }
 }

@@ -219,5 +219,20 @@ namespace MEPFilterManager.Tests
             Assert.Equal("0 moved, 0 already there, 1 owned by others", cfg.Worksets[0].Result);
             Assert.Equal(2, new FilteredWorksetCollector(doc).ToWorksets().Count);
         }
+
+        [Fact]
+        public void ExportViewsWritesTheListedViewsWithTheirSheet()
+        {
+            ViewSheet sheet = ModelBuilder.Sheet(doc, "M-101", "Drainage");
+            ModelBuilder.Load(doc, () => Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero));
+            string path = Path.Combine(Path.GetTempPath(), "attools-views-" + Path.GetRandomFileName() + ".xlsx");
+
+            ViewManagerEngine.ExportViews(doc, ViewManagerEngine.Views(doc), path);
+            using System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(path);
+            string rows = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()).ReadToEnd();
+            Assert.Contains(">Floor Plan<", rows);
+            Assert.Contains(">M-101 - Drainage<", rows);
+            Assert.Contains(">" + plan.Id + "<", rows);
+        }
     }
 }
