@@ -156,9 +156,10 @@ public class ToolsSettings
 
     // DataContractJsonSerializer runs no constructor, so a value missing from the file reads
     // as null or 0: fill those from Default(). A number whose default is 0, or whose window
-    // takes a typed 0, keeps 0 (it is a choice there) and only loses a negative value. Booleans cannot be told from false and
-    // stay as read; a null RiserPicked ("never saved") and a null Insulation (the tool's
-    // default rules) stay null; empty strings and lists are choices and stay.
+    // takes a typed 0, keeps 0 (it is a choice there) and only loses a negative value.
+    // Booleans cannot be told from false and stay as read; a null RiserPicked ("never saved")
+    // and a null Insulation (the tool's default rules) stay null; empty strings and lists are
+    // choices and stay.
     public void Complete()
     {
         ToolsSettings d = Default();
