@@ -109,8 +109,9 @@ namespace MEPFilterManager.Tests
         {
             Document doc = Model(out Pipe pipe, out ElementType glass, out _);
             FamilyInstance elbow = ModelBuilder.Instance(doc, ModelBuilder.Symbol(doc, BuiltInCategory.OST_PipeFitting, "Elbow", "Standard"), new XYZ(10, 0, 0));
-            ModelBuilder.AddConnector(elbow, XYZ.Zero, XYZ.BasisX, Domain.DomainPiping, Mep.Ft(25));
-            var all = new List<InsulationRule> { Rule("", "Fiberglass") };
+            ModelBuilder.Connect(ModelBuilder.AddConnector(elbow, XYZ.Zero, XYZ.BasisX.Negate(), Domain.DomainPiping, Mep.Ft(25)),
+                pipe.ConnectorManager.Connectors.First(c => c.Origin.IsAlmostEqualTo(new XYZ(10, 0, 0))));
+            var all = Hot();
 
             InsulationEngine.Check(doc, all, false, null, null, out List<InsulationRow> rows);
             Assert.Equal(pipe.Id, Assert.Single(rows).Host);
