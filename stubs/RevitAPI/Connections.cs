@@ -3,13 +3,17 @@ namespace Autodesk.Revit.DB
 {
     public partial class FamilyInstance
     {
-        // An MEP family's system classification is its connectors' ("" when none has one); a pipe or duct fitting's or
-        // accessory's system type is that of the curve it is connected to (no value when none is).
+        // The system type parameter of a pipe or duct fitting or accessory (none for other families).
+        BuiltInParameter SystemTypeParameter =>
+            Bic is BuiltInCategory.OST_PipeFitting or BuiltInCategory.OST_PipeAccessory ? BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM
+            : Bic is BuiltInCategory.OST_DuctFitting or BuiltInCategory.OST_DuctAccessory ? BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM
+            : BuiltInParameter.INVALID;
+
+        // An MEP family's system classification is its connectors' ("" when none has one); its system type is that of
+        // the curve it is connected to (no value when none is).
         internal override bool Computed(BuiltInParameter bip, out object value)
         {
-            if (bip == (Bic is BuiltInCategory.OST_PipeFitting or BuiltInCategory.OST_PipeAccessory ? BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM
-                    : Bic is BuiltInCategory.OST_DuctFitting or BuiltInCategory.OST_DuctAccessory ? BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM
-                    : BuiltInParameter.INVALID) && Get<bool>("Mep"))
+            if (bip == SystemTypeParameter && Get<bool>("Mep"))
             {
                 value = Connectors.All(this).SelectMany(c => c.AllRefs).Select(r => (r.Owner as MEPCurve)?.SystemTypeElement()?.Id).FirstOrDefault(id => id != null);
                 return true;
