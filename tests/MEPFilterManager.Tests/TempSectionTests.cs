@@ -43,11 +43,11 @@ namespace MEPFilterManager.Tests
             Assert.True(square.Ok && square.Snapped);
             Assert.Equal("Square to the duct", square.Label);
             Assert.Equal(10, square.U2, 9);
-            Assert.Equal(3, square.V2, 9);
+            Assert.Equal(-3 + Math.Sqrt(37), square.V2, 9);
 
             SectionAligner.Result along = aligner.Align(2, 1, 12, 2);
             Assert.Equal("Along the duct", along.Label);
-            Assert.Equal(12, along.U2, 9);
+            Assert.Equal(2 + Math.Sqrt(101), along.U2, 9);
             Assert.Equal(1, along.V2, 9);
         }
 
@@ -62,7 +62,7 @@ namespace MEPFilterManager.Tests
 
             SectionAligner.Result wall = aligner.Align(18, 3, 22, 4);
             Assert.Equal("Square to the wall", wall.Label);
-            Assert.Equal(22, wall.U2, 9);
+            Assert.Equal(18 + Math.Sqrt(17), wall.U2, 9);
             Assert.Equal(3, wall.V2, 9);
         }
 

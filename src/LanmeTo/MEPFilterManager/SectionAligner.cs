@@ -108,7 +108,7 @@ namespace MEPFilterManager
             }
 
             // Keep the user's chosen length; only the direction is corrected.
-            double len = (u2 - u1) * nu + (v2 - v1) * nv;
+            double len = ((u2 - u1) * nu + (v2 - v1) * nv) < 0 ? -blen : blen;
             r.U2 = u1 + nu * len;
             r.V2 = v1 + nv * len;
             r.Snapped = true;
