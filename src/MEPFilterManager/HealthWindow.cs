@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
+using TextBox = System.Windows.Controls.TextBox;
 using System.Windows.Data;
 using System.Windows.Media;
 
