@@ -593,6 +593,7 @@ namespace MEPFilterManager
     {
       string find = Find<TextBox>("tFind").Text.Trim();
       var grid = Find<DataGrid>("tViews");
+      grid.ItemsSource = null;
       grid.ItemsSource = find.Length == 0 ? _views
         : _views.Where(v => (v.Name + " " + v.Type + " " + v.Sheet).IndexOf(find, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
       Find<TextBlock>("tTicked").Text = _views.Count(v => v.On) + " of " + _views.Count + " ticked";
