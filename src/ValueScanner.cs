@@ -135,9 +135,10 @@ namespace MEPFilterManager
                 var b = new ValueBucket { Label = labels[i], Count = counts[i] };
                 if (labels.Count == 1)
                 {
+                    double low = Math.Min(0, numbers.Min());
                     b.Operator = "greater or equal";
-                    b.Value = UnitFormatUtils.Format(units, spec, 0, true);
-                    b.ValueInternal = FilterEngine.InternalText(0);
+                    b.Value = BoundaryText(units, spec, low);
+                    b.ValueInternal = FilterEngine.InternalText(low);
                 }
                 else if (i == 0)
                 {
