@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace MEPFilterManager
 {

@@ -20,6 +20,8 @@ using Color    = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Pen      = System.Windows.Media.Pen;
 using FontFamily = System.Windows.Media.FontFamily;
+using TextBox  = System.Windows.Controls.TextBox;
+using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace MEPFilterManager
 {
