@@ -683,8 +683,8 @@ namespace MEPFilterManager
                 foreach (string s in _rows.Select(c => c.Status).Where(s => s.Length > 0)
                                           .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(s => s, StringComparer.OrdinalIgnoreCase))
                     statuses.Items.Add(s);
-                tests.SelectedItem = pickT != null && tests.Items.Contains(pickT) ? pickT : (object)AllTests;
-                statuses.SelectedItem = pickS != null && statuses.Items.Contains(pickS) ? pickS : (object)AllStatuses;
+                tests.SelectedItem = pickT != null && tests.Items.Contains(pickT) ? pickT : AllTests;
+                statuses.SelectedItem = pickS != null && statuses.Items.Contains(pickS) ? pickS : AllStatuses;
             }
             finally { _filling = false; }
         }

@@ -512,7 +512,7 @@ namespace MEPFilterManager
         // =================================================================================
         public static List<SystemRow> Systems(Document doc)
         {
-            return Systems(doc, (List<string>)null);
+            return Systems(doc, null);
         }
 
         // `notes` names each system whose member count could not be read - such a system

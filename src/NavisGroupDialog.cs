@@ -48,30 +48,30 @@ public class NavisGroupDialog : Window
 		Find<TextBlock>("tbView").Text = viewName;
 		Find<TextBlock>("tbView").ToolTip = viewName;
 		Find<TextBlock>("tbHint").Foreground = B("#A8231B");
-		((RadioButton)Find<RadioButton>("rbView")).Content = $"Only what is visible in the view '{viewName}'";
+		Find<RadioButton>("rbView").Content = $"Only what is visible in the view '{viewName}'";
 		Find<TextBox>("tbFolder").Text = folder ?? "";
 		Find<TextBox>("tbBase").Text = baseName ?? "";
 		Find<CheckBox>("cbOpen").IsChecked = settings == null || settings.OpenFolder;
 		if (settings != null)
 		{
-			((RadioButton)Find<RadioButton>(settings.ViewScope ? "rbView" : "rbFile")).IsChecked = true;
-			((RadioButton)Find<RadioButton>(settings.Grouping == 0 ? "rbDiscipline" : settings.Grouping == 2 ? "rbSystem" : "rbType")).IsChecked = true;
+			Find<RadioButton>(settings.ViewScope ? "rbView" : "rbFile").IsChecked = true;
+			Find<RadioButton>(settings.Grouping == 0 ? "rbDiscipline" : settings.Grouping == 2 ? "rbSystem" : "rbType").IsChecked = true;
 		}
 		if (unreadable > 0)
 			Hint($"{unreadable} system(s) could not be read by Revit and are not listed.", "#94600A");
 
 		foreach (var n in new[] { "rbFile", "rbView", "rbType", "rbDiscipline", "rbSystem" })
-			((RadioButton)Find<RadioButton>(n)).Checked += (_, _) => Refresh();
-		((TextBoxBase)Find<TextBox>("tbFilter")).TextChanged += (_, _) => Refresh();
-		((TextBoxBase)Find<TextBox>("tbBase")).TextChanged += (_, _) => Count();
-		((UIElement)Find<ListBox>("lst")).AddHandler(ButtonBase.ClickEvent, (RoutedEventHandler)((_, _) => Count()));
-		((Button)Find<Button>("btnAll")).Click += (_, _) => Check(true);
-		((Button)Find<Button>("btnNone")).Click += (_, _) => Check(false);
-		((Button)Find<Button>("btnBrowse")).Click += (_, _) => Browse();
-		((Button)Find<Button>("btnOk")).Click += (_, _) => Accept();
+			Find<RadioButton>(n).Checked += (_, _) => Refresh();
+		Find<TextBox>("tbFilter").TextChanged += (_, _) => Refresh();
+		Find<TextBox>("tbBase").TextChanged += (_, _) => Count();
+		Find<ListBox>("lst").AddHandler(ButtonBase.ClickEvent, (RoutedEventHandler)((_, _) => Count()));
+		Find<Button>("btnAll").Click += (_, _) => Check(true);
+		Find<Button>("btnNone").Click += (_, _) => Check(false);
+		Find<Button>("btnBrowse").Click += (_, _) => Browse();
+		Find<Button>("btnOk").Click += (_, _) => Accept();
 		var cancel = Find<Button>("btnCancel");
 		cancel.IsCancel = true;
-		((ButtonBase)cancel).Click += (_, _) => DialogResult = false;
+		cancel.Click += (_, _) => DialogResult = false;
 
 		Refresh();
 	}
@@ -91,7 +91,7 @@ public class NavisGroupDialog : Window
 
 	void Refresh()
 	{
-		var lst = (ItemsControl)Find<ListBox>("lst");
+		var lst = Find<ListBox>("lst");
 		lst.ItemsSource = null;
 		lst.ItemsSource = Shown();
 		Count();

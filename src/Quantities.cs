@@ -195,7 +195,7 @@ namespace MEPFilterManager
         private static void Measure(Document doc, Element element, QtyOptions o,
             Dictionary<string, QtyRow> rows, Dictionary<ElementId, string> typeNames)
         {
-            var bic = (BuiltInCategory)(long)element.Category.Id.Value;
+            var bic = (BuiltInCategory)element.Category.Id.Value;
 
             Element host = element;  // the element that carries the system, level and size
             var size = o.BySize ? Mep.SizeText(element) : "";
@@ -346,7 +346,7 @@ namespace MEPFilterManager
         /// <summary>The number at the start of a size string, to order 50 before 315.</summary>
         private static double Sort(string size)
         {
-            var n = new string(new string(size ?? "").TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray());
+            var n = new string((size ?? "").TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray());
             return double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
         }
 

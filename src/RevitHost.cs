@@ -211,7 +211,7 @@ namespace MEPFilterManager
             });
 
             _window.SetViews(items, doc.Title,
-                active == null ? (string)null : active.Name, keepChecks);
+                active == null ? null : active.Name, keepChecks);
 
             var names = new FilteredElementCollector(doc).OfClass(typeof(LinePatternElement))
 

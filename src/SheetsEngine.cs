@@ -283,7 +283,7 @@ namespace MEPFilterManager
             if (id == null || id == ElementId.InvalidElementId) return "";
             if (id.Value < 0)
             {
-                try { return LabelUtils.GetLabelFor((BuiltInParameter)(long)(int)id.Value); }
+                try { return LabelUtils.GetLabelFor((BuiltInParameter)(int)id.Value); }
                 catch { return ""; }
             }
             return doc.GetElement(id) is ParameterElement pe ? pe.GetDefinition().Name : "";

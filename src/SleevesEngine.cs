@@ -445,14 +445,14 @@ public static class SleevesEngine
     {
         if (c is CableTray)
         {
-            width = Value(c, (BuiltInParameter)(-1140122));
-            height = Value(c, (BuiltInParameter)(-1140121));
+            width = Value(c, BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM);
+            height = Value(c, BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM);
             round = false;
         }
         else if (c is Conduit)
         {
-            width = Value(c, (BuiltInParameter)(-1140127));
-            if (width <= 0) width = Value(c, (BuiltInParameter)(-1140123));
+            width = Value(c, BuiltInParameter.RBS_CONDUIT_OUTER_DIAM_PARAM);
+            if (width <= 0) width = Value(c, BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM);
             height = width;
             round = true;
         }
@@ -478,7 +478,7 @@ public static class SleevesEngine
         => e is Pipe ? "Pipe" : e is Duct ? "Duct" : e is CableTray ? "Cable tray" : e is Conduit ? "Conduit" : e.Category == null ? "" : e.Category.Name;
 
     internal static string SystemOf(Element e)
-        => e is CableTray || e is Conduit ? (e.get_Parameter((BuiltInParameter)(-1140128))?.AsString() ?? "") : Mep.SystemType(e);
+        => e is CableTray || e is Conduit ? (e.get_Parameter(BuiltInParameter.RBS_CTC_SERVICE_TYPE)?.AsString() ?? "") : Mep.SystemType(e);
 
     internal static double Clearance(ToolsSettings s, Element e)
         => e is Duct && s.SleeveDuctClearanceMm > 0 ? s.SleeveDuctClearanceMm
@@ -679,9 +679,8 @@ public static class SleevesEngine
             Parameter angle = floor.get_Parameter((BuiltInParameter)(-1006016));
             if (angle == null || !angle.HasValue || Math.Abs(angle.AsDouble()) < 1e-6)
                 return t.OfVector(XYZ.BasisZ).Normalize();
-            IList<Reference> tops = HostObjectUtils.GetTopFaces(floor);
             PlanarFace best = null;
-            foreach (Reference r in tops)
+            foreach (Reference r in HostObjectUtils.GetTopFaces(floor))
                 if (floor.GetGeometryObjectFromReference(r) is PlanarFace pf && (best == null || pf.Area > best.Area)) best = pf;
             return t.OfVector(best == null ? XYZ.BasisZ : best.FaceNormal).Normalize();
         }

@@ -10,7 +10,6 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using TextBox = System.Windows.Controls.TextBox;
-using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace MEPFilterManager
 {
@@ -432,7 +431,7 @@ namespace MEPFilterManager
             selRadio.IsEnabled = picked > 0;
             string scope = Settings.SlopeScope ?? "";
             if (scope == "selection" && picked == 0) scope = "";
-            (scope == "selection" ? (ToggleButton)selRadio : scope == "view" ? Find<RadioButton>("slScopeView") : Find<RadioButton>("slScopeModel")).IsChecked = true;
+            (scope == "selection" ? selRadio : scope == "view" ? Find<RadioButton>("slScopeView") : Find<RadioButton>("slScopeModel")).IsChecked = true;
             foreach (SizeRule r in SizeRule.Parse(Settings.SlopeTable)) _rules.Add(r);
             var rulesGrid = Find<DataGrid>("slRules");
             rulesGrid.ItemsSource = _rules;
@@ -536,8 +535,7 @@ namespace MEPFilterManager
         protected override void ReadSettings()
         {
             Find<DataGrid>("slRules").CommitEdit(DataGridEditingUnit.Row, true);
-            int bad;
-            Settings.SlopeTable = SizeRule.Format(_rules, out bad);
+            Settings.SlopeTable = SizeRule.Format(_rules, out _);
             Settings.SlopeSystems = Find<TextBox>("slSystems").Text.Trim();
             Settings.SlopeScope = Find<RadioButton>("slScopeSel").IsChecked == true ? "selection" : Find<RadioButton>("slScopeView").IsChecked == true ? "view" : "";
         }

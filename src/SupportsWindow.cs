@@ -630,9 +630,7 @@ namespace MEPFilterManager
         protected override void ReadSettings()
         {
             Find<DataGrid>("suGrid").CommitEdit(DataGridEditingUnit.Row, true);
-            int bad;
-            string pipes = SizeRule.Format(_spacing, out bad);
-            Settings.SupportPipeSpacing = pipes;
+            Settings.SupportPipeSpacing = SizeRule.Format(_spacing, out _);
             Settings.SupportScope = Find<RadioButton>("suScopeSel").IsChecked == true ? "selection"
                 : Find<RadioButton>("suScopeView").IsChecked == true ? "view" : "";
             Settings.SupportDuctSpacingM = Number(Find<TextBox>("suDuct"), 3.0);

@@ -563,7 +563,7 @@ namespace MEPFilterManager
           Choices = choices, Choice = hit == null ? firstLabel : hit,
           SavedElsewhere = hit == null ? saved : "" });
       }
-      var grid = Find<DataGrid>("tKinds"); grid.ItemsSource = _kinds;
+      Find<DataGrid>("tKinds").ItemsSource = _kinds;
     }
 
     private void TickKinds(bool on)

@@ -254,12 +254,11 @@ namespace MEPFilterManager
                 else
                 {
                     double firstU, firstV;
-                    XYZ first0;
-                    first0 = uidoc.Selection.PickPoint(settings.Align
+                    first = uidoc.Selection.PickPoint(settings.Align
                         ? "Temp Section: pick the first end of the section line - it squares itself to the duct, pipe or wall it crosses (Esc to cancel)"
                         : "Temp Section: pick the first end of the section line (Esc to cancel)");
-                    firstU = frame.U(first0);
-                    firstV = frame.V(first0);
+                    firstU = frame.U(first);
+                    firstV = frame.V(first);
 
                     overlay = ShowPreview(commandData.Application, uiview,
                         (x, y) =>
@@ -271,7 +270,6 @@ namespace MEPFilterManager
 
                     XYZ second = uidoc.Selection.PickPoint("Temp Section: pick the second end - the section is created on the dashed line and looks towards the shaded side");
                     hit = aligner.Align(firstU, firstV, frame.U(second), frame.V(second));
-                    first = first0;
                 }
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
@@ -589,7 +587,7 @@ namespace MEPFilterManager
 
                 bool straight = curve is Line;
                 IList<XYZ> pts = straight
-                    ? (IList<XYZ>)new List<XYZ> { curve.GetEndPoint(0), curve.GetEndPoint(1) }
+                    ? new List<XYZ> { curve.GetEndPoint(0), curve.GetEndPoint(1) }
                     : curve.Tessellate();
 
                 int owner = aligner.Runs.Count == 0 ? 0 : aligner.Runs[aligner.Runs.Count - 1].Owner + 1;
