@@ -57,7 +57,7 @@ namespace MEPFilterManager
         // feet per report unit
         static readonly Dictionary<string, double> Feet = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
         {
-            { "m", 1 / 0.3048 }, { "cm", 1 / 30.48 }, { "mm", 1 / 304.8 }, { "ft", 1 }, { "in", 1 / 12.0 }, { "yd", 3 }
+            { "m", 1 / 0.3048 }, { "cm", 1 / 30.48 }, { "mm", 1 / Mep.MmPerFoot }, { "ft", 1 }, { "in", 1 / 12.0 }, { "yd", 3 }
         };
 
         internal class Item
@@ -130,7 +130,7 @@ namespace MEPFilterManager
                         Group = (string)r.Ancestors("clashgroup").Select(g => g.Attribute("name")).FirstOrDefault() ?? "",
                         Name = (string)r.Attribute("name") ?? "",
                         Status = ((string)r.Element("resultstatus") ?? (string)r.Attribute("status") ?? "").Trim(),
-                        Distance = Math.Round(Number(r.Attribute("distance")) * scale * 304.8, 1),
+                        Distance = Math.Round(Number(r.Attribute("distance")) * scale * Mep.MmPerFoot, 1),
                         GridLocation = ((string)r.Element("gridlocation") ?? "").Trim(),
                         Note = "",
                         Guid = (string)r.Attribute("guid"),
@@ -312,7 +312,7 @@ namespace MEPFilterManager
                 }
                 if (boxes.Count == 0) continue;
 
-                double near = Math.Abs(row.Distance) / 304.8 + Near;
+                double near = Math.Abs(row.Distance) / Mep.MmPerFoot + Near;
                 XYZ p = row.Point, low, high;
                 if (!aroundElements && p != null && boxes.All(b => p.X >= b.Min.X - near && p.X <= b.Max.X + near && p.Y >= b.Min.Y - near
                                                                   && p.Y <= b.Max.Y + near && p.Z >= b.Min.Z - near && p.Z <= b.Max.Z + near))

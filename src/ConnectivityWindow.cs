@@ -520,8 +520,7 @@ namespace MEPFilterManager
             _kind = Find<ComboBox>("cbKind");
             _kind.SelectionChanged += (a, b) => Filter();
             _grid.MouseDoubleClick += (sender, e) => { if (_grid.SelectedItem != null && InRow(e.OriginalSource as DependencyObject)) Zoom(); };
-            double mmT = 0.016404199475065617, mmG = 0.32808398950131235, mmH = 1.9685039370078738, mmS = 0.0032808398950131233;
-            string rules = "Touching: ends within " + Mm(mmT) + ". Small gap: up to " + Mm(mmG) + ". Fitting missing: loose pipe or duct ends within " + Mm(mmH) + " of each other (or twice their size, if that is more). Ends are paired only when the system type matches and, for touching and small gaps, the size matches within " + Mm(mmS) + ".";
+            string rules = "Touching: ends within " + Mm(ConnectivityChecker.Touching) + ". Small gap: up to " + Mm(ConnectivityChecker.SmallGap) + ". Fitting missing: loose pipe or duct ends within " + Mm(ConnectivityChecker.FitReach) + " of each other (or twice their size, if that is more). Ends are paired only when the system type matches and, for touching and small gaps, the size matches within " + Mm(ConnectivityChecker.SizeTolerance) + ".";
             Find<TextBlock>("tbRules").Text = rules;
             Find<TextBlock>("tbAboutRules").Text = "The distances are fixed. " + rules;
             Find<TextBox>("tbAir").Text = _cfg.OpenAirKeywords ?? "";

@@ -64,7 +64,7 @@ namespace MEPFilterManager
                     if (old.Count > 0) doc.Delete(old);
 
                     // Sized in millimetres on the sheet: a 12 x 5 swatch, the name beside it, a row every 8.
-                    double mm = legend.Scale / 304.8;
+                    double mm = legend.Scale / Mep.MmPerFoot;
                     ElementId solid = FilterEngine.FindSolidFill(doc);
                     for (int i = 0; i < rows.Count; i++)
                     {

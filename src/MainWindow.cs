@@ -706,7 +706,7 @@ namespace MEPFilterManager
 
             Find<Run>("runVersion").Text = "1.5.1";
             Find<TextBox>("tbAbout").Text =
-                "AT Tools 1.5.1 for Revit " + 2027 + " - Filter Manager, by Jordan Blake\r\n" +
+                "AT Tools 1.5.1 for Revit " + BuildInfo.RevitYear + " - Filter Manager, by Jordan Blake\r\n" +
                 "Built:          2026-11-13 22:02\r\n" +
                 "Installed in:   " + System.IO.Path.GetDirectoryName(GetType().Assembly.Location) + "\r\n" +
                 "Your templates: " + ConfigStore.FilePath + "\r\n" +

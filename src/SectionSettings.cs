@@ -73,7 +73,7 @@ namespace MEPFilterManager
         /// <summary>Millimetres to Revit's internal feet.</summary>
         public static double Ft(double mm)
         {
-            return mm / 304.8;
+            return mm / Mep.MmPerFoot;
         }
     }
 }

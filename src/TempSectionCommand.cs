@@ -565,19 +565,19 @@ namespace MEPFilterManager
                 if (wall != null)
                 {
                     curve = (wall.Location as LocationCurve)?.Curve;
-                    kind = 1; name = "wall";
+                    kind = SectionAligner.Wall; name = "wall";
                     if (sizes) halfWidth = wall.Width / 2.0;
                 }
                 else
                 {
                     Grid grid = element as Grid;
-                    if (grid != null) { curve = grid.Curve; kind = 2; name = "grid"; }
+                    if (grid != null) { curve = grid.Curve; kind = SectionAligner.Grid; name = "grid"; }
                     else
                     {
                         MEPCurve run = element as MEPCurve;
                         if (run == null) return;
                         curve = (run.Location as LocationCurve)?.Curve;
-                        kind = 0; name = NameOf(run);
+                        kind = SectionAligner.Mep; name = NameOf(run);
                         if (sizes) halfWidth = SizeOf(run) / 2.0;
                     }
                 }
@@ -602,7 +602,7 @@ namespace MEPFilterManager
                         U2 = frame.U(p2), V2 = frame.V(p2),
                         HalfWidth = halfWidth, Kind = kind, Straight = straight, Name = name, Owner = owner
                     };
-                    if (straight || run.Length >= 0.01) aligner.Runs.Add(run);
+                    if (straight || run.Length >= SectionAligner.Tiny) aligner.Runs.Add(run);
                 }
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException) { /* stale or unreadable element */ }
