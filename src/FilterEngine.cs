@@ -136,7 +136,7 @@ namespace MEPFilterManager
                             applied.Add(v);
 
                             // The filters on the view, kept in step with the changes below.
-                            var applied2 = new HashSet<ElementId>(v.GetFilters());
+                            var viewFilters = new HashSet<ElementId>(v.GetFilters());
                             foreach (var pair in made)
                             {
                                 var id = pair.Value.Id;
@@ -144,12 +144,12 @@ namespace MEPFilterManager
                                 {
                                     if (mode == RunMode.Remove)
                                     {
-                                        if (applied2.Remove(id)) { v.RemoveFilter(id); changed++; }
+                                        if (viewFilters.Remove(id)) { v.RemoveFilter(id); changed++; }
                                         continue;
                                     }
                                     // Add only the filters not present, and always set the
                                     // overrides afterwards.
-                                    if (!applied2.Contains(id)) { v.AddFilter(id); applied2.Add(id); }
+                                    if (!viewFilters.Contains(id)) { v.AddFilter(id); viewFilters.Add(id); }
                                     v.SetFilterOverrides(id, BuildOverrides(pair.Key, solid, patterns, missingPatterns));
                                     v.SetFilterVisibility(id, pair.Key.Visible);
                                     changed++;
@@ -372,15 +372,15 @@ namespace MEPFilterManager
             var spec = GetSpec(p);
             if (spec != null)
             {
-                var vals = SplitValues(def.ValueInternal);
+                var internalValues = SplitValues(def.ValueInternal);
                 // Positional companion, used only when it lines up with the value list one to one.
-                bool companionUsable = vals.Count == values.Count;
+                bool companionUsable = internalValues.Count == values.Count;
                 var normalised = new List<string>();
                 filters = new List<ElementFilter>();
                 for (int i = 0; i < values.Count; i++)
                 {
                     string text;
-                    string candidate = companionUsable ? vals[i] : null;
+                    string candidate = companionUsable ? internalValues[i] : null;
                     var f = NumericFilter(ctx, paramId, spec, op, values[i], candidate, out text);
                     if (f == null)
                     {
