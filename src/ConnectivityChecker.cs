@@ -281,7 +281,7 @@ public static class ConnectivityChecker
 
         var managers = new Dictionary<ElementId, ConnectorManager?>();
         var accepted = ConnectivityFixer.Accepted(doc, pool);
-        var airy = new HashSet<ElementId>(pool.Where(e => Is(e, Ends) && OpenToAir(e, openAir)).Select(e => e.Id));
+        var openToAirIds = new HashSet<ElementId>(pool.Where(e => Is(e, Ends) && OpenToAir(e, openAir)).Select(e => e.Id));
 
         var rows = new List<IssueRow>();
         var reported = new HashSet<ElementId>(); // never list the same element twice
@@ -379,7 +379,7 @@ public static class ConnectivityChecker
         else if (straight.Count >= 2)
         {
             double reach = Reach(0, straight.Max(i => open[i].Size));
-            var grid2 = Grid(open, straight, reach);
+            var fittingGrid = Grid(open, straight, reach);
 
             // group candidates so an elbow between two lonely ends is found from either side
             var parent = straight.ToDictionary(i => i, i => i);
@@ -390,7 +390,7 @@ public static class ConnectivityChecker
             foreach (int i in straight)
             {
                 OpenEnd a = open[i];
-                foreach (int j in Near(grid2, a.Point, reach))
+                foreach (int j in Near(fittingGrid, a.Point, reach))
                 {
                     if (j <= i) continue; // handled once
                     OpenEnd b = open[j];
@@ -458,7 +458,7 @@ public static class ConnectivityChecker
                 rows.Add(Row(doc, 0, "Virtual connection", e,
                              n + " connector(s) not connected - accepted as a virtual connection. Remove it to report them again.",
                              new List<ElementId> { e.Id }));
-            else if (airy.Contains(e.Id) && !HasConnectedEnd(cm))
+            else if (openToAirIds.Contains(e.Id) && !HasConnectedEnd(cm))
                 rows.Add(Row(doc, 0, "Open to air (by name)", e,
                              "Not connected, and its name says it is open to the air - not an error. Edit the words in Settings to change this.",
                              new List<ElementId> { e.Id }));
@@ -485,7 +485,7 @@ public static class ConnectivityChecker
         // --- elements with nothing hooked up at all ----------------------
         foreach (Element e in pool)
         {
-            if (reported.Contains(e.Id) || Is(e, Equipment) || accepted.Contains(e.Id) || airy.Contains(e.Id)) continue;
+            if (reported.Contains(e.Id) || Is(e, Equipment) || accepted.Contains(e.Id) || openToAirIds.Contains(e.Id)) continue;
 
             ConnectorManager? cm = Manager(e, managers);
             if (!HasEndConnector(cm)) continue;
@@ -525,7 +525,7 @@ public static class ConnectivityChecker
                 var parts = Parts(doc, members, managers).OrderByDescending(p => p.Count).ToList();
                 if (parts.Count < 2) continue;
 
-                parts = parts.Take(1).Concat(parts.Skip(1).Where(p => p.Any(id => !accepted.Contains(id) && !airy.Contains(id)))).ToList();
+                parts = parts.Take(1).Concat(parts.Skip(1).Where(p => p.Any(id => !accepted.Contains(id) && !openToAirIds.Contains(id)))).ToList();
                 if (parts.Count < 2) continue; // the rest are all deliberately detached
 
                 var loose = parts.Skip(1).SelectMany(p => p).ToList();

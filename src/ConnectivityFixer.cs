@@ -41,15 +41,15 @@ namespace MEPFilterManager
         // The subset of `elements` accepted on this project.
         public static HashSet<ElementId> Accepted(Document doc, IEnumerable<Element> elements)
         {
-            HashSet<ElementId> hit = new HashSet<ElementId>();
+            HashSet<ElementId> accepted = new HashSet<ElementId>();
             Schema schema = Storage(false);
-            if (schema == null) return hit;
+            if (schema == null) return accepted;
             HashSet<ElementId> stored = new HashSet<ElementId>(
                 new FilteredElementCollector(doc).WhereElementIsNotElementType()
                     .WherePasses(new ExtensibleStorageFilter(schema.GUID)).ToElementIds());
             foreach (Element e in elements)
-                if (stored.Contains(e.Id)) hit.Add(e.Id);
-            return hit;
+                if (stored.Contains(e.Id)) accepted.Add(e.Id);
+            return accepted;
         }
 
         // Add (`accept`) or remove the entity on the given elements inside one transaction;
@@ -230,8 +230,8 @@ namespace MEPFilterManager
                 }
                 // FittingProblem refuses parallel runs out of line and centre lines that
                 // do not meet.
-                string cfgProblem = FittingProblem(doc, new List<Element> { a, b }, new List<Connector> { ca, cb }, out int[] _);
-                if (cfgProblem != null) throw new InvalidOperationException(cfgProblem);
+                string layoutProblem = FittingProblem(doc, new List<Element> { a, b }, new List<Connector> { ca, cb }, out int[] _);
+                if (layoutProblem != null) throw new InvalidOperationException(layoutProblem);
                 if (Direction(pa).CrossProduct(Direction(pb)).GetLength() < 0.01)
                 {
                     // Same axis: close the gap, then a transition for different sizes and a
@@ -409,12 +409,12 @@ namespace MEPFilterManager
             XYZ reach = new XYZ(TerminalReach, TerminalReach, TerminalReach);
             Outline box = new Outline(cn.Origin - reach, cn.Origin + reach);
             int foreign = 0, blocked = 0;
-            ElementId mine = terminal.DesignOption != null ? terminal.DesignOption.Id : ElementId.InvalidElementId;
+            ElementId optionId = terminal.DesignOption != null ? terminal.DesignOption.Id : ElementId.InvalidElementId;
             foreach (Duct d in new FilteredElementCollector(doc).OfClass(typeof(Duct))
                 .WherePasses(new BoundingBoxIntersectsFilter(box)).Cast<Duct>())
             {
                 if (d.IsPlaceholder) continue;   // not built: it is in no system
-                if ((d.DesignOption != null ? d.DesignOption.Id : ElementId.InvalidElementId) != mine) continue;
+                if ((d.DesignOption != null ? d.DesignOption.Id : ElementId.InvalidElementId) != optionId) continue;
                 if (want != null && d.MEPSystem is MechanicalSystem ms && ms.SystemType.ToString() != want) { foreign++; continue; }
                 if (ConnectivityChecker.Blocked(d) != null || RevitCommon.OwnedByOther(doc, d.Id)) { blocked++; continue; }
                 // Distance from the duct's centre line.
@@ -521,9 +521,9 @@ namespace MEPFilterManager
         {
             List<SystemRow> list = new List<SystemRow>();
             // ONE collector over both concrete classes.
-            ElementMulticlassFilter of = new ElementMulticlassFilter(
+            ElementMulticlassFilter systemFilter = new ElementMulticlassFilter(
                 new List<Type> { typeof(PipingSystem), typeof(MechanicalSystem) });
-            foreach (MEPSystem s in new FilteredElementCollector(doc).WherePasses(of).Cast<MEPSystem>())
+            foreach (MEPSystem s in new FilteredElementCollector(doc).WherePasses(systemFilter).Cast<MEPSystem>())
             {
                 int n = 0;
                 try { n = ConnectivityChecker.Members(s).Count; }

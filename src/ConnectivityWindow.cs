@@ -649,9 +649,9 @@ namespace MEPFilterManager
         public void SetSystems(List<SystemRow> systems)
         {
             _systems = systems;
-            var sys = Find<DataGrid>("dgSys");
-            EndEdit(sys);
-            var selectedId = (sys.SelectedItem as SystemRow)?.Id;
+            var sysGrid = Find<DataGrid>("dgSys");
+            EndEdit(sysGrid);
+            var selectedId = (sysGrid.SelectedItem as SystemRow)?.Id;
             _systemsView = System.Windows.Data.CollectionViewSource.GetDefaultView(_systems);
             _systemsView.Filter = o =>
             {
@@ -660,8 +660,8 @@ namespace MEPFilterManager
                 return q.Length == 0 || (r.Name + " " + r.Domain + " " + r.SystemType + " " + r.Equipment)
                     .IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
             };
-            sys.ItemsSource = _systemsView;
-            if (selectedId != null) sys.SelectedItem = _systems.FirstOrDefault(s => s.Id == selectedId);
+            sysGrid.ItemsSource = _systemsView;
+            if (selectedId != null) sysGrid.SelectedItem = _systems.FirstOrDefault(s => s.Id == selectedId);
 
             var combo = Find<ComboBox>("cbAcceptSystem");
             var acceptId = (combo.SelectedItem as SystemRow)?.Id;
