@@ -26,8 +26,8 @@ namespace MEPFilterManager
         // Every available check, in one place; the UI shows this as its checkboxes.
         public static List<HealthCheck> Catalogue(Config cfg)
         {
-            var ti = cfg.Tools;
-            int rules = (ti.Insulation ?? InsulationEngine.Defaults()).Count(r => r.Enabled);
+            var tools = cfg.Tools;
+            int rules = (tools.Insulation ?? InsulationEngine.Defaults()).Count(r => r.Enabled);
             return new List<HealthCheck>
             {
                 new HealthCheck { Key = Connections, Name = "Connections", Severity = "Fix",
@@ -37,7 +37,7 @@ namespace MEPFilterManager
                 new HealthCheck { Key = Split, Name = "Systems split into parts", Severity = "Fix",
                     Flags = "A system whose elements are not all connected to each other." },
                 new HealthCheck { Key = Slopes, Name = "Drainage pipes below minimum slope", Severity = "Fix",
-                    Flags = "Slopes tool table (mm = %): " + ti.SlopeTable + ". Systems: " + ti.SlopeSystems + "." },
+                    Flags = "Slopes tool table (mm = %): " + tools.SlopeTable + ". Systems: " + tools.SlopeSystems + "." },
                 new HealthCheck { Key = Insulation, Name = "Pipes and ducts missing insulation", Severity = "Check",
                     Flags = "Runs covered by the " + rules + " rule(s) switched on in the Insulation tool but without insulation." },
                 new HealthCheck { Key = Worksets, Name = "Elements on the wrong workset", Severity = "Check",
@@ -73,7 +73,7 @@ namespace MEPFilterManager
             var result = new HealthResult { Options = o };
             var all = Catalogue(cfg);
             result.ChecksTotal = all.Count;
-            var ti = cfg.Tools;
+            var tools = cfg.Tools;
             var rows = result.Rows;   // add to this, it is the same list the result returns
             Func<string, bool> on = k => !o.Off.Contains(k);
             Func<bool> stop = () => cancelled != null && cancelled();
@@ -106,8 +106,7 @@ namespace MEPFilterManager
                 try
                 {
                     var keywords = (cfg.OpenAirKeywords ?? "").Split(',').Select(w => w.Trim()).Where(w => w.Length > 0).ToList();
-                    string note; int skip;
-                    issues = ConnectivityChecker.Run(doc, null, true, keywords, out note, out skip);
+                    issues = ConnectivityChecker.Run(doc, null, true, keywords, out _, out _);
                 }
                 catch (Exception ex) { connError = "This check could not run: " + ex.Message; }
 
@@ -160,10 +159,10 @@ namespace MEPFilterManager
             if (!run(Slopes, "Drainage pipes below minimum slope", "Checking slopes ...", () =>
                 {
                     int total;
-                    var below = SlopeEngine.Check(doc, ti, out total, progress, cancelled);
+                    var below = SlopeEngine.Check(doc, tools, out total, progress, cancelled);
                     if (below == null) return false;
                     rows.Add(Row(Slopes, "Drainage pipes below minimum slope", below.Count, 2,
-                        total + " horizontal drainage pipe(s) checked against " + ti.SlopeTable + " (mm = %).", below.Select(r => r.Id)));
+                        total + " horizontal drainage pipe(s) checked against " + tools.SlopeTable + " (mm = %).", below.Select(r => r.Id)));
                     return true;
                 })) return null;
 
@@ -171,7 +170,7 @@ namespace MEPFilterManager
             if (!run(Insulation, "Pipes and ducts missing insulation", "Checking insulation ...", () =>
                 {
                     int covered;
-                    var list = MissingInsulation(doc, ti.Insulation ?? InsulationEngine.Defaults(), main, progress, cancelled, out covered);
+                    var list = MissingInsulation(doc, tools.Insulation ?? InsulationEngine.Defaults(), main, progress, cancelled, out covered);
                     if (list == null) return false;
                     rows.Add(Row(Insulation, "Pipes and ducts missing insulation", list.Count, 1,
                         covered == 0 ? "No pipe or duct is covered by an insulation rule."
@@ -220,10 +219,10 @@ namespace MEPFilterManager
                 run(Templates, "Views without a view template", "Checking views ...", () =>
                 {
                     if (views == null) throw new InvalidOperationException(viewError);
-                    var no = views.Where(v => v.ViewTemplateId == ElementId.InvalidElementId).ToList();
-                    var row = Row(Templates, "Views without a view template", no.Count, 1,
-                        no.Count + " of " + views.Count + " plan, section and 3D views. Their names are in the Excel export.", null);
-                    row.Names = no.Select(v => v.ViewType + ": " + v.Name).OrderBy(n => n).ToList();
+                    var withoutTemplate = views.Where(v => v.ViewTemplateId == ElementId.InvalidElementId).ToList();
+                    var row = Row(Templates, "Views without a view template", withoutTemplate.Count, 1,
+                        withoutTemplate.Count + " of " + views.Count + " plan, section and 3D views. Their names are in the Excel export.", null);
+                    row.Names = withoutTemplate.Select(v => v.ViewType + ": " + v.Name).OrderBy(n => n).ToList();
                     rows.Add(row);
                     return true;
                 });
@@ -232,10 +231,10 @@ namespace MEPFilterManager
                 {
                     if (views == null) throw new InvalidOperationException(viewError);
                     var placed = new HashSet<ElementId>(new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().SelectMany(sheet => sheet.GetAllPlacedViews()));
-                    var none = views.Where(v => v.ViewType != ViewType.ThreeD && !placed.Contains(v.Id)).ToList();
-                    var row = Row(Sheets, "Plans and sections not on any sheet", none.Count, 0,
+                    var notOnSheet = views.Where(v => v.ViewType != ViewType.ThreeD && !placed.Contains(v.Id)).ToList();
+                    var row = Row(Sheets, "Plans and sections not on any sheet", notOnSheet.Count, 0,
                         "Working views are fine; drawings should be on sheets. Their names are in the Excel export.", null);
-                    row.Names = none.Select(v => v.ViewType + ": " + v.Name).OrderBy(n => n).ToList();
+                    row.Names = notOnSheet.Select(v => v.ViewType + ": " + v.Name).OrderBy(n => n).ToList();
                     rows.Add(row);
                     return true;
                 });
@@ -353,9 +352,9 @@ namespace MEPFilterManager
         {
             rules = 0;
             var ids = new List<ElementId>();
-            var have = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var worksetIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (Workset w in new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).ToWorksets())
-                have[w.Name] = w.Id.IntegerValue;
+                worksetIds[w.Name] = w.Id.IntegerValue;
 
             var decided = new HashSet<ElementId>();
             var logged = new List<string>();
@@ -364,7 +363,7 @@ namespace MEPFilterManager
             {
                 var tpl = (cfg.Templates ?? new ObservableCollection<FilterTemplate>()).FirstOrDefault(x => string.Equals(x.Name, rule.Template, StringComparison.OrdinalIgnoreCase));
                 int targetId;
-                if (tpl == null || tpl.Filters == null || rule.Workset == null || !have.TryGetValue(rule.Workset.Trim(), out targetId)) continue;
+                if (tpl == null || tpl.Filters == null || rule.Workset == null || !worksetIds.TryGetValue(rule.Workset.Trim(), out targetId)) continue;
                 rules++;
                 foreach (var f in tpl.Filters.Where(f => f.Enabled))
                 {
@@ -390,24 +389,24 @@ namespace MEPFilterManager
             foreach (var r in result.Rows)
                 overview.Rows.Add(new object[] { r.Check, r.Status, r.Count, r.Points > 0 ? (object)(-r.Points) : null, r.Detail });
 
-            var ids = new Xlsx.Sheet { Name = "Elements" };
-            ids.Header.AddRange(new[] { "Check", "Element id", "Category", "Name" });
+            var elementsSheet = new Xlsx.Sheet { Name = "Elements" };
+            elementsSheet.Header.AddRange(new[] { "Check", "Element id", "Category", "Name" });
             foreach (var r in result.Rows)
             {
                 foreach (ElementId id in r.Ids.Take(1000))
                 {
                     Element el = doc.GetElement(id);
-                    string cat = "", nm = "";
-                    try { cat = el != null && el.Category != null ? el.Category.Name : ""; nm = el != null ? el.Name : "(deleted)"; }
+                    string cat = "", name = "";
+                    try { cat = el != null && el.Category != null ? el.Category.Name : ""; name = el != null ? el.Name : "(deleted)"; }
                     catch (Autodesk.Revit.Exceptions.ApplicationException) { }
-                    ids.Rows.Add(new object[] { r.Check, id.Value, cat, nm });
+                    elementsSheet.Rows.Add(new object[] { r.Check, id.Value, cat, name });
                 }
                 foreach (string n in r.Names.Take(1000))
-                    ids.Rows.Add(new object[] { r.Check, null, "Views", n });
+                    elementsSheet.Rows.Add(new object[] { r.Check, null, "Views", n });
                 int listed = r.Ids.Count + r.Names.Count;
                 if (r.Ids.Count > 1000 || r.Names.Count > 1000
                     || ((r.Ids.Count == 0 && r.Names.Count == 0 && r.Count > 0 && r.Key != FileSize && r.Status != "OK")))
-                    ids.Rows.Add(new object[] { r.Check, null, "", listed == 0
+                    elementsSheet.Rows.Add(new object[] { r.Check, null, "", listed == 0
                         ? "(no element list for this check)" : "... only the first " + 1000 + " are listed" });
             }
 
@@ -436,7 +435,7 @@ namespace MEPFilterManager
             for (int i = 0; i < notes.Length; i++)
                 info.Rows.Add(new object[] { i == 0 ? "Notes" : "", notes[i] });
 
-            Xlsx.Write(path, new List<Xlsx.Sheet> { overview, ids, info });
+            Xlsx.Write(path, new List<Xlsx.Sheet> { overview, elementsSheet, info });
         }
     }
 }

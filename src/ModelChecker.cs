@@ -48,7 +48,7 @@ namespace MEPFilterManager
             for (int i = 0; i < hits.Length; i++) hits[i] = new List<ElementId>();
 
             int unreadable = 0;
-            string firstError = "";
+            string lastError = "";
             List<Element> all = new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType()
                                 .WherePasses(new ElementMulticategoryFilter(Categories.ToList())).ToList();
             foreach (Element e in all)
@@ -63,10 +63,10 @@ namespace MEPFilterManager
                 catch (Exception ex)
                 {
                     unreadable++;
-                    firstError = ex.Message;
+                    lastError = ex.Message;
                 }
             if (unreadable > 0)
-                log.Add("NOTE    " + unreadable + " element(s) could not be checked (last error: " + firstError + ").");
+                log.Add("NOTE    " + unreadable + " element(s) could not be checked (last error: " + lastError + ").");
 
             using (Transaction t = new Transaction(doc, "MEP Filter Manager - Model check"))
             {
