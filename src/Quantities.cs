@@ -292,7 +292,7 @@ namespace MEPFilterManager
                 rows[key] = row = new QtyRow
                 {
                     BuiltIn = bic, System = system, Category = category, Item = item,
-                    Size = size, Level = level, Unit = unit, SizeSort = Sort(size),
+                    Size = size, Level = level, Unit = unit, SizeSort = SizeSortKey(size),
                 };
             row.Quantity += qty;
             row.Count++;
@@ -344,7 +344,7 @@ namespace MEPFilterManager
         }
 
         /// <summary>The number at the start of a size string, to order 50 before 315.</summary>
-        private static double Sort(string size)
+        private static double SizeSortKey(string size)
         {
             var n = new string((size ?? "").TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray());
             return double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;

@@ -587,15 +587,15 @@ namespace MEPFilterManager
             Find<CheckBox>("qArea").IsEnabled = !options.Off.Contains("ducts");
             List<string> measured = QuantitiesEngine.Groups.Where(delegate(QtyGroup g) { return !options.Off.Contains(g.Key); })
                 .Select(delegate(QtyGroup g) { return g.Label.ToLowerInvariant(); }).ToList();
-            string count = measured.Count == 0 ? "Nothing - tick categories in Options."
+            string summary = measured.Count == 0 ? "Nothing - tick categories in Options."
                 : measured.Count == QuantitiesEngine.Groups.Length ? "All categories"
                 : "Only " + string.Join(", ", measured);
             if (measured.Count > 0)
             {
-                count += (options.Off.Contains("ducts") || !options.SheetMetal ? "." : ", with duct sheet metal area.");
-                count += " One line per " + QuantitiesEngine.SplitText(options) + ". Change this in Options.";
+                summary += (options.Off.Contains("ducts") || !options.SheetMetal ? "." : ", with duct sheet metal area.");
+                summary += " One line per " + QuantitiesEngine.SplitText(options) + ". Change this in Options.";
             }
-            Find<TextBlock>("qOptInfo").Text = count;
+            Find<TextBlock>("qOptInfo").Text = summary;
         }
 
         private void TakeOff()
