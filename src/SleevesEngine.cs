@@ -60,15 +60,15 @@ public static class SleevesEngine
 
         // ---- the runs of this model, in the scope when there is one
         pr.Say("Collecting the runs ...");
-        HashSet<long> existingIds = new();   // ids of every run that was looked at
-        Dictionary<long, List<Cand>> grids = [];
+        HashSet<long> checkedRunIds = new();   // ids of every run that was looked at
+        Dictionary<long, List<Cand>> grid = [];
         List<Cand> all = [];
         int tooSmall = 0;
 
         FilteredElementCollector collector = scope == null ? new FilteredElementCollector(doc) : new FilteredElementCollector(doc, scope);
         foreach (MEPCurve m in Mep.MainModel(collector.WherePasses(new ElementMulticlassFilter(services))).Cast<MEPCurve>())
         {
-            existingIds.Add(m.Id.Value);
+            checkedRunIds.Add(m.Id.Value);
             Line line = Mep.LineOf(m);
             if (line == null || Mep.IsDemolished(m)) continue;
             if (Mep.SizeMm(m) < s.SleeveMinSizeMm) { tooSmall++; continue; }
@@ -86,7 +86,7 @@ public static class SleevesEngine
                 for (int j = j0; j <= j1; j++)
                 {
                     long key = CellKey(i, j);
-                    if (!grids.TryGetValue(key, out List<Cand> cellList)) grids[key] = cellList = [];
+                    if (!grid.TryGetValue(key, out List<Cand> cellList)) grid[key] = cellList = [];
                     cellList.Add(c);
                 }
         }
@@ -115,7 +115,7 @@ public static class SleevesEngine
         int newNumber = nextNumber, overHost = 0, stubOver = 0, clip = 0, noSize = 0;
         int bad = 0;
         int hostN = 0;
-        HashSet<Cand> replaced = [];
+        HashSet<Cand> nearRuns = [];
 
         foreach (Host host in hosts)
         {
@@ -124,14 +124,14 @@ public static class SleevesEngine
             BoundingBoxXYZ bbox = host.Element.get_BoundingBox(null);
             if (bbox == null) continue;
             Outline outline = Bounds(bbox, host.ToDoc);
-            Near(grids, all, outline, replaced);           // runs near this host, in the model coordinates
-            if (replaced.Count == 0) continue;
+            Near(grid, all, outline, nearRuns);           // runs near this host, in the model coordinates
+            if (nearRuns.Count == 0) continue;
             List<Solid> solids;
             try { solids = Solids(host.Element.get_Geometry(geomOpts), host.ToDoc); }
             catch (ApplicationException e) { bad++; if (bad <= 5) plan.Notes.Add("[" + host.Element.Id + "] " + host.Kind + ": geometry could not be read (" + e.Message + ") - not checked."); continue; }
             if (solids.Count == 0) continue;
             plan.Hosts++;
-            foreach (Cand c in replaced.OrderBy(x => x.Curve.Id.Value))
+            foreach (Cand c in nearRuns.OrderBy(x => x.Curve.Id.Value))
             {
                 Line ln = c.Line;
                 XYZ p0 = ln.GetEndPoint(0), d = ln.Direction; double total = ln.Length;
@@ -203,12 +203,12 @@ public static class SleevesEngine
                     row.Start = p0 + d * (span[0] - reach);
                     row.Length = len + 2 * reach;
                     row.LengthMm = Math.Round(Mep.Mm(row.Length));
-                    XYZ mid3 = row.Start + d * (row.Length / 2);
+                    XYZ sleeveMid = row.Start + d * (row.Length / 2);
                     // Floors: the level nearest to the top of the sleeve;
                     // walls: the level below the sleeve's centre.
                     double zRef = host.IsFloor
                         ? Math.Max(row.Start.Z, (row.Start + d * row.Length).Z)   // the top end of the sleeve
-                        : mid3.Z;
+                        : sleeveMid.Z;
                     Level lv = host.IsFloor ? LevelNear(levels, zRef) : LevelBelow(levels, zRef);
                     row.Level = lv != null ? lv.Name : ""; row.ElevationMm = lv != null ? Math.Round(Mep.Mm(zRef - lv.ProjectElevation)) : double.NaN;
                     string baseKey = c.Curve.Id + "|" + host.Element.UniqueId;
@@ -237,9 +237,9 @@ public static class SleevesEngine
         bool wholeScope = scope == null;
         foreach (Old o in oldShapes)
         {
-            bool crossingGone = o.MepId >= 0 && existingIds.Contains(o.MepId);       // its run was looked at now: its sleeves are placed anew
+            bool runRechecked = o.MepId >= 0 && checkedRunIds.Contains(o.MepId);       // its run was looked at now: its sleeves are placed anew
             bool runGone = wholeScope && (o.MepId < 0 || doc.GetElement(new ElementId(o.MepId)) == null);
-            if (!(crossingGone || runGone)) continue;
+            if (!(runRechecked || runGone)) continue;
             if (o.Locked) { plan.Locked++; continue; }
             plan.Remove.Add(o.Id);
             if (!usedOlds.Contains(o)) plan.Gone++;      // no longer asked for (wall/floor no longer sleeved, run deleted)
