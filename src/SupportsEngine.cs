@@ -116,9 +116,9 @@ namespace MEPFilterManager
 
             int serial;
             var oldOnes = OldSupports(doc, out serial);
-            var oldByRun = new Dictionary<string, Old>();
+            var oldByKey = new Dictionary<string, Old>();
             foreach (var o in oldOnes)
-                if (!string.IsNullOrEmpty(o.Key) && !oldByRun.ContainsKey(o.Key)) oldByRun[o.Key] = o;
+                if (!string.IsNullOrEmpty(o.Key) && !oldByKey.ContainsKey(o.Key)) oldByKey[o.Key] = o;
 
             AboveGrid above = null;
             if (runs.Count > 0)
@@ -132,7 +132,7 @@ namespace MEPFilterManager
             var maxRod = Mep.Ft(MaxRodM(s) * 1000);
 
             var marks = new HashSet<string>();
-            var hostSeen = new HashSet<Old>();
+            var matchedOlds = new HashSet<Old>();
             var onRunCount = new Dictionary<ElementId, int>();
             int noStructure = 0, tooLong = 0, tooShort = 0, inside = 0;
             foreach (Run run in runs)
@@ -219,8 +219,8 @@ namespace MEPFilterManager
                     string key = seg.Id + "|" + onRunCount[seg.Id].ToString(CultureInfo.InvariantCulture);
 
                     Old old;
-                    oldByRun.TryGetValue(key, out old);
-                    if (old != null) hostSeen.Add(old);
+                    oldByKey.TryGetValue(key, out old);
+                    if (old != null) matchedOlds.Add(old);
                     string mark = old != null ? old.Mark : null;
                     if (string.IsNullOrEmpty(mark) || !marks.Add(mark))
                     {
@@ -272,7 +272,7 @@ namespace MEPFilterManager
                 else
                 {
                     plan.Remove.Add(o.Id);
-                    if (!hostSeen.Contains(o)) plan.Gone++;
+                    if (!matchedOlds.Contains(o)) plan.Gone++;
                 }
             }
 
@@ -445,26 +445,26 @@ namespace MEPFilterManager
                     var mc = fi == null ? null : fi.MEPModel == null ? null : fi.MEPModel.ConnectorManager;
                     if (mc == null) continue;
                     // A fitting: look through it to the piece on its other side
-                    foreach (Connector elbow in mc.Connectors)
+                    foreach (Connector fittingEnd in mc.Connectors)
                     {
-                        if (elbow.ConnectorType != ConnectorType.End) continue;
-                        if (elbow.Origin.DistanceTo(other.Origin) < 0.001) continue;
-                        if (!elbow.IsConnected) continue;
-                        var ahead = elbow.Origin - tip;
+                        if (fittingEnd.ConnectorType != ConnectorType.End) continue;
+                        if (fittingEnd.Origin.DistanceTo(other.Origin) < 0.001) continue;
+                        if (!fittingEnd.IsConnected) continue;
+                        var ahead = fittingEnd.Origin - tip;
                         if (ahead.GetLength() > Mep.Ft(1500)) continue;
                         // Only a fitting in line with the run
                         if ((ahead - direction * ahead.DotProduct(direction)).GetLength()
                             > Mep.Ft(10)) continue;
-                        foreach (Connector far in elbow.AllRefs)
+                        foreach (Connector far in fittingEnd.AllRefs)
                         {
                             if (far.ConnectorType != ConnectorType.End) continue;
                             if (far.Owner == null || far.Owner.Id == other.Owner.Id) continue;
-                            MEPCurve ahead2;
-                            if (!candidates.TryGetValue(far.Owner.Id, out ahead2)) continue;
-                            if (seen.Contains(ahead2.Id)) continue;
-                            if (ahead2.Id == current.Id) continue;
-                            if (!Continues(current, ahead2, elbow.Origin, direction, sizeMm)) continue;
-                            return ahead2;
+                            MEPCurve beyond;
+                            if (!candidates.TryGetValue(far.Owner.Id, out beyond)) continue;
+                            if (seen.Contains(beyond.Id)) continue;
+                            if (beyond.Id == current.Id) continue;
+                            if (!Continues(current, beyond, fittingEnd.Origin, direction, sizeMm)) continue;
+                            return beyond;
                         }
                     }
                 }
