@@ -27,16 +27,16 @@ namespace MEPFilterManager
             try
             {
                 var system = (e as MEPCurve)?.MEPSystem;
-                if (system != null && e.Document.GetElement(system.GetTypeId()) is PipingSystemType type2)
+                if (system != null && e.Document.GetElement(system.GetTypeId()) is PipingSystemType systemType)
                 {
-                    if (type2.SystemClassification == MEPSystemClassification.Vent) return false;
-                    if (type2.SystemClassification == MEPSystemClassification.Sanitary) return true;
+                    if (systemType.SystemClassification == MEPSystemClassification.Vent) return false;
+                    if (systemType.SystemClassification == MEPSystemClassification.Sanitary) return true;
                 }
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException) { }
-            var system2 = (e.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM)?.AsString()) ?? "";
-            if (system2.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0) return false;
-            if (system2.IndexOf("Sanitary", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            var systemName = (e.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM)?.AsString()) ?? "";
+            if (systemName.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("Vent", StringComparison.OrdinalIgnoreCase) >= 0) return false;
+            if (systemName.IndexOf("Sanitary", StringComparison.OrdinalIgnoreCase) >= 0) return true;
             var typeName = e.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)?.AsValueString() ?? "";
             return words.Any(w => typeName.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
         }
@@ -289,7 +289,7 @@ namespace MEPFilterManager
             var notes = new List<string>();
             var skipped = new List<string>();
             var others = new List<string>();   // warnings about pipes joined to a raised end
-            int fixed_ = 0, inOrder = 0;
+            int fixedCount = 0, inOrder = 0;
             var prog = new Mep.Progress(progress, cancelled) { Every = 5 };
             // Pipes joined to a raised end are lifted with it and named for a check afterwards; pipes of the list itself are fixed from the downstream end up.
             var plannedIds = new HashSet<ElementId>(rows.Select(r => r.Id));
@@ -314,7 +314,7 @@ namespace MEPFilterManager
                         if (prog.Tick("Sloping pipes")) { notes.Add("Stopped by the user - the pipes done so far keep their new slope."); break; }
                         var what = FixOne(doc, row, plannedIds, fixedIds, others, out bool changed);
                         if (what != null) { row.Result = "Skipped: " + what; skipped.Add("SKIPPED [" + row.Id + "]: " + what + "."); continue; }
-                        if (changed) { row.Result = "Fixed"; fixed_++; }
+                        if (changed) { row.Result = "Fixed"; fixedCount++; }
                         else { row.Result = "Already at the minimum"; inOrder++; }
                     }
                 }
@@ -323,9 +323,9 @@ namespace MEPFilterManager
                     if (tg.HasStarted() && !tg.HasEnded()) tg.RollBack();
                     throw;
                 }
-                if (fixed_ > 0) tg.Assimilate(); else tg.RollBack();
+                if (fixedCount > 0) tg.Assimilate(); else tg.RollBack();
             }
-            notes.Insert(0, "Set the minimum slope on " + fixed_ + " pipe(s): the high end was raised, the low end and the connections were kept."
+            notes.Insert(0, "Set the minimum slope on " + fixedCount + " pipe(s): the high end was raised, the low end and the connections were kept."
                 + (inOrder > 0 ? " " + inOrder + " were already at the minimum after their neighbours moved." : "")
                 + (skipped.Count > 0 ? " " + skipped.Count + " skipped." : ""));
             // The pipes joined to a moved end were lifted with it, not resloped.
@@ -356,11 +356,11 @@ namespace MEPFilterManager
             if (high.Z >= z - Mep.Ft(0.1)) return null;                 // already at or over the minimum - left alone
             // The straight pipes met at the high end, and their rise away from the joint before the move.
             var ends = Look(pipe, high).Pipes;
-            var lowZs = new Dictionary<ElementId, double>();
+            var riseBefore = new Dictionary<ElementId, double>();
             foreach (var jointed in ends)
             {
                 var straight = Mep.LineOf(jointed.Key);
-                lowZs[jointed.Key.Id] = straight.GetEndPoint(1 - jointed.Value).Z - straight.GetEndPoint(jointed.Value).Z;
+                riseBefore[jointed.Key.Id] = straight.GetEndPoint(1 - jointed.Value).Z - straight.GetEndPoint(jointed.Value).Z;
             }
             using (var t = new Transaction(doc, "AT Tools - Minimum slope"))
             {
@@ -370,8 +370,8 @@ namespace MEPFilterManager
                 {
                     int wasConnected = Connected(pipe);
                     // Rotate about the low end: it keeps its level and its place on the plan.
-                    var high2 = new XYZ(high.X, high.Y, z);
-                    ((LocationCurve)pipe.Location).Curve = row.LowEnd == 0 ? Line.CreateBound(low, high2) : Line.CreateBound(high2, low);
+                    var raisedHigh = new XYZ(high.X, high.Y, z);
+                    ((LocationCurve)pipe.Location).Curve = row.LowEnd == 0 ? Line.CreateBound(low, raisedHigh) : Line.CreateBound(raisedHigh, low);
                     doc.Regenerate();
                     var moved = Mep.LineOf(pipe);
                     string fail = null;
@@ -395,11 +395,11 @@ namespace MEPFilterManager
                 if (!kv.Key.IsValidObject) continue;
                 var straight = Mep.LineOf(kv.Key);
                 if (straight == null) continue;
-                double newz = straight.GetEndPoint(1 - kv.Value).Z - straight.GetEndPoint(kv.Value).Z;
-                if (Math.Abs(newz - lowZs[kv.Key.Id]) <= FlatTolerance) continue;
+                double riseAfter = straight.GetEndPoint(1 - kv.Value).Z - straight.GetEndPoint(kv.Value).Z;
+                if (Math.Abs(riseAfter - riseBefore[kv.Key.Id]) <= FlatTolerance) continue;
                 lifted.Add(kv.Key.Id);
                 // Only a pipe outside the list that fell towards the joint and now falls away from it is flagged.
-                if (!planned.Contains(kv.Key.Id) && lowZs[kv.Key.Id] > FlatTolerance && newz < -FlatTolerance)
+                if (!planned.Contains(kv.Key.Id) && riseBefore[kv.Key.Id] > FlatTolerance && riseAfter < -FlatTolerance)
                     warnings.Add("CHECK [" + kv.Key.Id + "]: this pipe is joined to the raised end of [" + row.Id + "] and now falls the other way.");
             }
             return null;

@@ -462,9 +462,9 @@ namespace MEPFilterManager
                     string skip = Check(null);
                     if (skip != null) return new List<string> { skip };
                     if (_rows.Count > 0) ShowTab("tabResults");
-                    int free = _rows.Count(delegate(SlopeRow r) { return r.LowEnd < 0; });
+                    int unknownDirection = _rows.Count(delegate(SlopeRow r) { return r.LowEnd < 0; });
                     var lines = new List<string> { _summary };
-                    if (free > 0) lines.Add(free + " of them have no known fall direction - they are listed but this tool will not change them.");
+                    if (unknownDirection > 0) lines.Add(unknownDirection + " of them have no known fall direction - they are listed but this tool will not change them.");
                     return lines;
                 });
             };
@@ -473,8 +473,8 @@ namespace MEPFilterManager
                 DataGrid grid = Find<DataGrid>("slGrid");
                 List<SlopeRow> rows = grid.SelectedItems.OfType<SlopeRow>().Where(delegate(SlopeRow r) { return r.Problem != "Fixed"; }).ToList();
                 if (rows.Count == 0) { Log("Select the rows to fix first (click a row; Ctrl or Shift for more, Ctrl+A for all)."); return; }
-                int free = rows.Count(delegate(SlopeRow r) { return r.LowEnd < 0; });
-                if (MessageBox.Show(this, "Raise the high end of " + (rows.Count - free) + " pipe(s) to their minimum slope?\n\nThe low end of each pipe stays. Fittings and pipes joined to the high end follow it." + (free > 0 ? "\n\n" + free + " selected pipe(s) have no known fall direction and will be skipped." : ""), "Apply minimum slope", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+                int unknownDirection = rows.Count(delegate(SlopeRow r) { return r.LowEnd < 0; });
+                if (MessageBox.Show(this, "Raise the high end of " + (rows.Count - unknownDirection) + " pipe(s) to their minimum slope?\n\nThe low end of each pipe stays. Fittings and pipes joined to the high end follow it." + (unknownDirection > 0 ? "\n\n" + unknownDirection + " selected pipe(s) have no known fall direction and will be skipped." : ""), "Apply minimum slope", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
                 Run(delegate
                 {
                     List<string> lines = SlopeEngine.Fix(Doc, rows, Progress, Cancelled);
