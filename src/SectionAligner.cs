@@ -56,7 +56,7 @@ namespace MEPFilterManager
             du /= blen; dv /= blen;
             double mu = (u1 + u2) / 2.0, mv = (v1 + v2) / 2.0;
 
-            int best = int.MaxValue;
+            int bestTier = int.MaxValue;
             double bestDist = double.MaxValue;
             double bdu = 0, bdv = 0;
             string bestName = null;
@@ -76,9 +76,9 @@ namespace MEPFilterManager
                 int tier = rn.Kind == Mep ? (cross ? 0 : 2)
                          : rn.Kind == Wall ? (cross ? 1 : 3)
                          : (cross ? 4 : 5);
-                if (tier < best || (tier == best && dist < bestDist))
+                if (tier < bestTier || (tier == bestTier && dist < bestDist))
                 {
-                    best = tier; bestDist = dist;
+                    bestTier = tier; bestDist = dist;
                     bdu = (rn.U2 - rn.U1) / rlen;
                     bdv = (rn.V2 - rn.V1) / rlen;
                     bestName = rn.Name;
@@ -130,8 +130,8 @@ namespace MEPFilterManager
                 Run r = Runs[i];
                 if (r.Kind == Grid) continue;
                 if (owner >= 0 && r.Owner != owner) continue;
-                double navu, navv;
-                double dist = DistanceToRun(u, v, r, out navu, out navv);
+                double nearU, nearV;
+                double dist = DistanceToRun(u, v, r, out nearU, out nearV);
                 double miss = Math.Max(0.0, dist - r.HalfWidth);
                 if (owner < 0 && miss > tolerance) continue;
                 if (owner >= 0 ? dist >= bestDist
@@ -140,7 +140,7 @@ namespace MEPFilterManager
                     : dist >= bestDist)
                     continue;
                 best = i; bestMiss = miss; bestWidth = r.HalfWidth; bestDist = dist;
-                qu = navu; qv = navv;
+                qu = nearU; qv = nearV;
             }
             if (best < 0) return none;
             Run hit = Runs[best];
