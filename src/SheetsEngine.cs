@@ -121,7 +121,7 @@ namespace MEPFilterManager
             {
                 try
                 {
-                    var fo = RevitCommon.Start(t);
+                    var quiet = RevitCommon.Start(t);
                     foreach (ElementId vid in viewIds)
                     {
                         var v = doc.GetElement(vid) as View;
@@ -181,7 +181,7 @@ namespace MEPFilterManager
                             }
                         }
                     }
-                    if (!RevitCommon.Commit(t, fo, out string fail))
+                    if (!RevitCommon.Commit(t, quiet, out string fail))
                     {
                         log.Clear();
                         log.Add("ERROR, nothing was changed: " + fail);
@@ -295,13 +295,13 @@ namespace MEPFilterManager
             var bs = cfg.Browser ?? BrowserSettings.Default();
             string pname = bs.Parameter ?? "";
             var log = new List<string>();
-            int done = 0, skipped = 0, readOnly = 0, recolored = 0;
+            int done = 0, skipped = 0, readOnly = 0, disciplineChanged = 0;
             var released = new HashSet<string>();
             using (var t = new Transaction(doc, "AT Tools - Organize Project Browser"))
             {
                 try
                 {
-                    var fo = RevitCommon.Start(t);
+                    var quiet = RevitCommon.Start(t);
                     foreach (ElementId vid in viewIds)
                     {
                         var v = doc.GetElement(vid) as View;
@@ -321,7 +321,7 @@ namespace MEPFilterManager
                                 try
                                 {
                                     v.Discipline = (ViewDiscipline)Enum.Parse(typeof(ViewDiscipline), bs.Discipline);
-                                    recolored++;
+                                    disciplineChanged++;
                                 }
                                 catch (Exception e) { log.Add("'" + v.Name + "': discipline could not be set (" + e.Message + ")."); }
                             }
@@ -340,7 +340,7 @@ namespace MEPFilterManager
                             log.Add("FAILED  '" + v.Name + "': " + e.Message);
                         }
                     }
-                    if (!RevitCommon.Commit(t, fo, out string fail))
+                    if (!RevitCommon.Commit(t, quiet, out string fail))
                     {
                         log.Clear();
                         log.Add("ERROR, nothing was changed: " + fail);
@@ -359,8 +359,8 @@ namespace MEPFilterManager
             // non-controlled, so only the templates that changed are named.
             if (released.Count > 0)
                 log.Insert(0, "View template(s) no longer control this, so each view keeps its own value: " + string.Join(", ", released) + ".");
-            if (recolored > 0)
-                log.Insert(0, "Set the discipline to " + bs.Discipline + " on " + recolored + " view(s).");
+            if (disciplineChanged > 0)
+                log.Insert(0, "Set the discipline to " + bs.Discipline + " on " + disciplineChanged + " view(s).");
             if (!string.IsNullOrWhiteSpace(pname))
                 log.Insert(0, "Set '" + pname + "' on " + done + " view(s)."
                     + (skipped > 0 ? " " + skipped + " left as they were (nothing to put, e.g. no AT view template for {system})." : "")
@@ -398,7 +398,7 @@ namespace MEPFilterManager
             {
                 try
                 {
-                    var fo = RevitCommon.Start(t);
+                    var quiet = RevitCommon.Start(t);
                     foreach (ElementId vid in viewIds)
                     {
                         var v = doc.GetElement(vid) as View;
@@ -431,7 +431,7 @@ namespace MEPFilterManager
                             log.Add("FAILED  '" + v.Name + "': " + e.Message);
                         }
                     }
-                    if (!RevitCommon.Commit(t, fo, out string fail))
+                    if (!RevitCommon.Commit(t, quiet, out string fail))
                     {
                         log.Clear();
                         log.Add("ERROR, nothing was changed: " + fail);

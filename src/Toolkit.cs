@@ -568,7 +568,7 @@ namespace MEPFilterManager
         {
             using (var t = new Transaction(Doc, transactionName))
             {
-                var opts = RevitCommon.Start(t);
+                var quiet = RevitCommon.Start(t);
                 int n;
                 try { n = delete(); }
                 catch
@@ -576,8 +576,8 @@ namespace MEPFilterManager
                     t.RollBack();
                     throw;
                 }
-                if (!RevitCommon.Commit(t, opts, out var stopped))
-                    return new List<string> { "ERROR, nothing was changed: " + stopped };
+                if (!RevitCommon.Commit(t, quiet, out var error))
+                    return new List<string> { "ERROR, nothing was changed: " + error };
                 return new List<string> { "Deleted " + n + " " + what + "." };
             }
         }
