@@ -44,9 +44,9 @@ public class NavisViewCommand : IExternalCommand
                 Try(() => view.AreAnnotationCategoriesHidden = true);
                 Try(() => view.AreAnalyticalModelCategoriesHidden = true);
                 Try(() => view.AreImportCategoriesHidden = true);
-                if (!RevitCommon.Commit(t, quiet, out var failures))
+                if (!RevitCommon.Commit(t, quiet, out var failure))
                 {
-                    message = "ERROR, nothing was changed: " + failures;
+                    message = "ERROR, nothing was changed: " + failure;
                     return Result.Failed;
                 }
             }
