@@ -86,16 +86,16 @@ namespace MEPFilterManager
             ((Button)root.FindName("btnOk")).Click += (s, e) =>
             {
                 string n = name.Text.Trim();
-                string lockReason = null;
-                if (n.Length == 0) lockReason = "Give the snapshot a name.";
+                string nameProblem = null;
+                if (n.Length == 0) nameProblem = "Give the snapshot a name.";
                 else if (n.IndexOfAny(Forbidden.ToCharArray()) >= 0)
-                    lockReason = "The name cannot contain \\ : { } [ ] | ; < > ? ` ~";
+                    nameProblem = "The name cannot contain \\ : { } [ ] | ; < > ? ` ~";
                 else if (on("cbProject") && takenNames != null && takenNames.Contains(n))
-                    lockReason = "The project already has a view named '" + n + "'. Choose another name.";
-                name.BorderBrush = lockReason == null ? Ui.B("#AEB6BD") : Ui.B("#A8231B");
-                if (lockReason != null)
+                    nameProblem = "The project already has a view named '" + n + "'. Choose another name.";
+                name.BorderBrush = nameProblem == null ? Ui.B("#AEB6BD") : Ui.B("#A8231B");
+                if (nameProblem != null)
                 {
-                    showHint(lockReason);
+                    showHint(nameProblem);
                     name.Focus();
                     return;
                 }

@@ -371,20 +371,20 @@ public static class TagEngine
                 // no free spot the element is left without a tag.
                 var candidates = new List<XYZ>();      // candidate head positions, in the order they are tried
                 var orient = mode == OrientVertical ? TagOrientation.Vertical : TagOrientation.Horizontal;
-                int horizontalAt = 8;                     // characters in the tag text
+                int tagChars = 8;                     // characters in the tag text
                 Curve? curve = (el.Location as LocationCurve)?.Curve;          // linear elements carry one
                 if (curve != null && curve.IsBound)
                 {
                     double t0 = 0, t1 = 1;                          // the visible part of the run (parameters 0..1)
                     double rise;                                    // how much of the run is visible on screen without rotating it
                     XYZ d;
-                    if (curve is Line seg0)
+                    if (curve is Line segment)
                     {
-                        d = seg0.Direction;
+                        d = segment.Direction;
                         rise = Math.Sqrt(Math.Max(0, 1 - Math.Pow(d.DotProduct(dir), 2)));
                         if (rise < 0.436)                 // seen within ~25 degrees of end-on: a short dash, skip it
                         { row.NotTaggable++; continue; }
-                        if (cropRegion != null) { if (!cropRegion.Clip(seg0.GetEndPoint(0), seg0.GetEndPoint(1), out t0, out t1)) { row.NotTaggable++; continue; } }
+                        if (cropRegion != null) { if (!cropRegion.Clip(segment.GetEndPoint(0), segment.GetEndPoint(1), out t0, out t1)) { row.NotTaggable++; continue; } }
                     }
                     else
                     { XYZ chord = curve.GetEndPoint(1) - curve.GetEndPoint(0); d = chord.GetLength() > 1e-6 ? chord.Normalize() : right; rise = 1; }
@@ -394,7 +394,7 @@ public static class TagEngine
                     if (mode == OrientRun) orient = vertical ? TagOrientation.Vertical : TagOrientation.Horizontal;
 
                     // The tag is about as wide as the element's size text, at least four characters.
-                    horizontalAt = Math.Max(4, Mep.SizeText(el).Length);
+                    tagChars = Math.Max(4, Mep.SizeText(el).Length);
                     foreach (double f in spots)
                     {
                         double param = t0 + (t1 - t0) * f;
@@ -419,9 +419,9 @@ public static class TagEngine
                         candidates.Add(o);
                     }
                 }
-                else if (el.Location is LocationPoint lp0)
+                else if (el.Location is LocationPoint point)
                 {
-                    XYZ centre = lp0.Point;
+                    XYZ centre = point.Point;
                     if (cropRegion != null && !cropRegion.Contains(centre)) { row.NotTaggable++; continue; }
                     if (leader)
                     {
@@ -438,7 +438,7 @@ public static class TagEngine
                 else { row.NotTaggable++; continue; }
 
                 // The tag's half extents in view space; a vertical tag swaps them.
-                double halfU = (horizontalAt * charW) / 2.0, halfV = textH / 2.0;
+                double halfU = (tagChars * charW) / 2.0, halfV = textH / 2.0;
                 if (orient == TagOrientation.Vertical) { double x = halfU; halfU = halfV; halfV = x; }
                 Box? chosen = null; XYZ? at = null;
                 foreach (XYZ cand in candidates)

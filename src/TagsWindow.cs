@@ -552,15 +552,15 @@ namespace MEPFilterManager
       foreach (string name in TagEngine.Names)
       {
         List<string> types = TagEngine.TagTypes(Doc, name);
-        string first = TagEngine.DefaultTagType(Doc, name);
-        string firstLabel = types.Count == 0 ? "No tag family loaded"
-          : "Project default" + (first.Length > 0 ? "  (" + first + ")" : "");
-        List<string> choices = new List<string>(); choices.Add(firstLabel); choices.AddRange(types);
+        string defaultType = TagEngine.DefaultTagType(Doc, name);
+        string defaultLabel = types.Count == 0 ? "No tag family loaded"
+          : "Project default" + (defaultType.Length > 0 ? "  (" + defaultType + ")" : "");
+        List<string> choices = new List<string>(); choices.Add(defaultLabel); choices.AddRange(types);
         string saved = TagEngine.SavedType(Settings.TagTypes, name);
         string hit = types.FirstOrDefault(x => string.Equals(x, saved, StringComparison.OrdinalIgnoreCase));
         _kinds.Add(new KindPick { On = chosen.Contains(name), Name = name,
           Count = active != null ? TagEngine.CountInView(Doc, active, name) : 0,
-          Choices = choices, Choice = hit == null ? firstLabel : hit,
+          Choices = choices, Choice = hit == null ? defaultLabel : hit,
           SavedElsewhere = hit == null ? saved : "" });
       }
       Find<DataGrid>("tKinds").ItemsSource = _kinds;
