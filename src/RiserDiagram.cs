@@ -216,9 +216,9 @@ namespace MEPFilterManager
             double zero = all.Count > 0 ? all[0].Elevation - all[0].ProjectElevation : 0.0;
 
             // ---- the view and the text size ---------------------------------------------
-            ViewFamilyType view = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType))
+            ViewFamilyType draftingType = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType))
                 .Cast<ViewFamilyType>().FirstOrDefault(v => v.ViewFamily == ViewFamily.Drafting);
-            if (view == null) { log.Add("The project has no drafting view type - nothing was changed."); return null; }
+            if (draftingType == null) { log.Add("The project has no drafting view type - nothing was changed."); return null; }
 
             ElementId textType = TextType(doc, o.TextTypeId);
             if (textType == null) { log.Add("The project has no text type - nothing was changed."); return null; }
@@ -304,7 +304,7 @@ namespace MEPFilterManager
                     ViewDrafting target = existing;
                     if (target == null)
                     {
-                        target = ViewDrafting.Create(doc, view.Id);
+                        target = ViewDrafting.Create(doc, draftingType.Id);
                         target.Name = newName;
                     }
                     else
@@ -445,7 +445,7 @@ namespace MEPFilterManager
             {
                 if (c.ConnectorType != ConnectorType.End && c.ConnectorType != ConnectorType.Curve)
                     continue;
-                double z2 = double.IsNaN(z) ? c.Origin.Z : z;
+                double branchZ = double.IsNaN(z) ? c.Origin.Z : z;
                 foreach (Connector other in c.AllRefs)
                 {
                     Element owner = other.Owner;
@@ -455,13 +455,13 @@ namespace MEPFilterManager
                     {
                         if (seen.Add(branch.Id) && IsHorizontal(branch))
                             stack.Branches.Add(new KeyValuePair<double, string>(
-                                z2, Mep.SizeText(branch)));
+                                branchZ, Mep.SizeText(branch)));
                     }
                     else if (depth < 2)
                     {
                         FamilyInstance next = owner as FamilyInstance;
                         if (next != null && IsInline(next) && seen.Add(next.Id))
-                            Follow(stack, next, seen, z2, depth + 1);
+                            Follow(stack, next, seen, branchZ, depth + 1);
                     }
                 }
             }

@@ -558,9 +558,9 @@ namespace MEPFilterManager {
       Settings.RiserNewView = o.NewView;
       Settings.RiserScale = o.Scale;
       int ti = Find<ComboBox>("rText").SelectedIndex;
-      bool wasKept = string.IsNullOrEmpty(Settings.RiserTextType)
+      bool savedTypeHere = string.IsNullOrEmpty(Settings.RiserTextType)
         || _textTypes.Any(t => t.Id != null && string.Equals(t.Name, Settings.RiserTextType, StringComparison.OrdinalIgnoreCase));
-      Settings.RiserTextType = ti > 0 && ti < _textTypes.Count ? _textTypes[ti].Name : (wasKept ? "" : Settings.RiserTextType);
+      Settings.RiserTextType = ti > 0 && ti < _textTypes.Count ? _textTypes[ti].Name : (savedTypeHere ? "" : Settings.RiserTextType);
       Settings.RiserMinHeightM = o.MinHeightM;
     }
   }
