@@ -244,7 +244,7 @@ public static class Icons
     static readonly Dictionary<string, ImageSource> Cache = new();
 
     // funnel: filter manager / setup
-    public static ImageSource Make(int size) => Get("Filters", size);
+    public static ImageSource MakeFilters(int size) => Get("Filters", size);
 
     // twin sheets: create sibling views
     public static ImageSource MakeViews(int size) => Get("Views", size);

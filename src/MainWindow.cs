@@ -623,7 +623,7 @@ namespace MEPFilterManager
             FontFamily = new FontFamily("Segoe UI");
             FontSize = 12.5;
             UseLayoutRounding = true;
-            Icon = Icons.Make(32);
+            Icon = Icons.MakeFilters(32);
 
             _root = (FrameworkElement)XamlReader.Parse(Layout);
             // Bind the root once so the prefix box below follows the config.
@@ -666,10 +666,10 @@ namespace MEPFilterManager
 
             // The view list is dimmed while the active view is the target.
             var rbActive = Find<RadioButton>("rbActive");
-            RoutedEventHandler pick = delegate { _lstViews.Opacity = rbActive.IsChecked == true ? 0.55 : 1.0; };
-            rbActive.Checked += pick;
-            rbActive.Unchecked += pick;
-            pick(null, null);
+            RoutedEventHandler dimViewList = delegate { _lstViews.Opacity = rbActive.IsChecked == true ? 0.55 : 1.0; };
+            rbActive.Checked += dimViewList;
+            rbActive.Unchecked += dimViewList;
+            dimViewList(null, null);
 
             Click("btnNew", NewTemplate);
             Click("btnDuplicate", DuplicateTemplate);
@@ -1446,8 +1446,8 @@ namespace MEPFilterManager
             if (dlg.ShowDialog(this) != true) return;
             try
             {
-                int rows = ConfigStore.ExportTemplates(_cfg, dlg.FileName);
-                SetStatus("Exported", "Exported " + rows + " template(s) to " + dlg.FileName +
+                int exported = ConfigStore.ExportTemplates(_cfg, dlg.FileName);
+                SetStatus("Exported", "Exported " + exported + " template(s) to " + dlg.FileName +
                     "\r\nUse Import on another computer to add them there.", 0);
             }
             catch (Exception e)

@@ -209,11 +209,11 @@ namespace MEPFilterManager
             }
             if (cfg.ViewTemplates == null) cfg.ViewTemplates = ViewTemplateSettings.Default();
             if (cfg.Sheets == null) cfg.Sheets = SheetSettings.Default();
-            var defSh = SheetSettings.Default();
-            cfg.Sheets.TitleBlock = cfg.Sheets.TitleBlock ?? defSh.TitleBlock;
-            cfg.Sheets.NumberPrefix = cfg.Sheets.NumberPrefix ?? defSh.NumberPrefix;
-            cfg.Sheets.StartNumber = cfg.Sheets.StartNumber ?? defSh.StartNumber;
-            cfg.Sheets.NamePattern = cfg.Sheets.NamePattern ?? defSh.NamePattern;
+            var sheetDefaults = SheetSettings.Default();
+            cfg.Sheets.TitleBlock = cfg.Sheets.TitleBlock ?? sheetDefaults.TitleBlock;
+            cfg.Sheets.NumberPrefix = cfg.Sheets.NumberPrefix ?? sheetDefaults.NumberPrefix;
+            cfg.Sheets.StartNumber = cfg.Sheets.StartNumber ?? sheetDefaults.StartNumber;
+            cfg.Sheets.NamePattern = cfg.Sheets.NamePattern ?? sheetDefaults.NamePattern;
             if (cfg.Browser == null) cfg.Browser = BrowserSettings.Default();
             var def = BrowserSettings.Default();
             cfg.Browser.Parameter = cfg.Browser.Parameter ?? def.Parameter;

@@ -391,7 +391,7 @@ namespace MEPFilterManager
             FontFamily = new FontFamily("Segoe UI");
             FontSize = 12.5;
             UseLayoutRounding = true;
-            Icon = Icons.Make(32);
+            Icon = Icons.MakeFilters(32);
 
             _root = (FrameworkElement)XamlReader.Parse(layout);
             Content = _root;

@@ -580,9 +580,9 @@ namespace MEPFilterManager
             _doc = doc;
             _cfg = ConfigStore.Load();
             Title = "View Manager - AT Tools";
-            System.Windows.Rect wa = SystemParameters.WorkArea;
-            Width = Math.Min(1200, wa.Width - 40);
-            Height = Math.Min(760, wa.Height - 40);
+            System.Windows.Rect workArea = SystemParameters.WorkArea;
+            Width = Math.Min(1200, workArea.Width - 40);
+            Height = Math.Min(760, workArea.Height - 40);
             MinWidth = Math.Min(Width, 960);
             MinHeight = Math.Min(Height, 560);
             WindowStartupLocation = WindowStartupLocation.CenterScreen;

@@ -140,11 +140,11 @@ public static partial class ViewManagerEngine
     public static List<string> CreateTemplates(Document doc, Config cfg, IList<FilterTemplate> chosen, ViewTemplateSettings s)
     {
         var log = new List<string>();
-        List<Kinds> kinds = new List<Kinds>();
-        if (s.FloorPlan) kinds.Add(new Kinds { Type = ViewType.FloorPlan, Label = "Plan" });
-        if (s.CeilingPlan) kinds.Add(new Kinds { Type = ViewType.CeilingPlan, Label = "RCP" });
-        if (s.ThreeD) kinds.Add(new Kinds { Type = ViewType.ThreeD, Label = "3D" });
-        if (s.Section) kinds.Add(new Kinds { Type = ViewType.Section, Label = "Section" });
+        List<ViewKind> kinds = new List<ViewKind>();
+        if (s.FloorPlan) kinds.Add(new ViewKind { Type = ViewType.FloorPlan, Label = "Plan" });
+        if (s.CeilingPlan) kinds.Add(new ViewKind { Type = ViewType.CeilingPlan, Label = "RCP" });
+        if (s.ThreeD) kinds.Add(new ViewKind { Type = ViewType.ThreeD, Label = "3D" });
+        if (s.Section) kinds.Add(new ViewKind { Type = ViewType.Section, Label = "Section" });
         if (kinds.Count == 0 || chosen.Count == 0) { log.Add("Tick at least one filter template and one view type."); return log; }
         string pattern = s.NamePattern ?? "";
         if (chosen.Count > 1 && pattern.IndexOf("{template}", StringComparison.Ordinal) < 0)
@@ -157,7 +157,7 @@ public static partial class ViewManagerEngine
             if (group.Start() != TransactionStatus.Started)
             { log.Add("ERROR, nothing was changed: Revit could not start a transaction - is the model read-only?"); return log; }
             foreach (FilterTemplate tpl in chosen)
-                foreach (Kinds k in kinds)
+                foreach (ViewKind k in kinds)
                 {
                     string name = pattern.Replace("{template}", tpl.Name).Replace("{type}", k.Label).Trim();
                     try { log.AddRange(CreateOne(doc, cfg, tpl, k, name, s)); }
@@ -168,7 +168,7 @@ public static partial class ViewManagerEngine
         return log;
     }
 
-    static List<string> CreateOne(Document doc, Config cfg, FilterTemplate tpl, Kinds k, string name, ViewTemplateSettings s)
+    static List<string> CreateOne(Document doc, Config cfg, FilterTemplate tpl, ViewKind k, string name, ViewTemplateSettings s)
     {
         var log = new List<string>();
         if (!NamingUtils.IsValidName(name)) { log.Add("SKIPPED " + name + ": the name contains characters Revit does not allow."); return log; }
@@ -238,7 +238,7 @@ public static partial class ViewManagerEngine
         return log;
     }
 
-    struct Kinds { public ViewType Type; public string Label; }
+    struct ViewKind { public ViewType Type; public string Label; }
 
     static void ResetVisibility(Document doc, View template, List<string> log)
     {
